@@ -33,7 +33,7 @@ namespace ReflectedDrawing
         MethodInfo getHdcMethod;
         MethodInfo fromImageMethod;
         MethodInfo fromHwndMethod;
-        PropertyInfo transformProperty, alignmentProperty, smoothingModeProperty, widthProperty, heightProperty, boldProperty, pixelOffsetModeProperty;
+        PropertyInfo transformProperty, alignmentProperty, smoothingModeProperty, interpolationModeProperty, widthProperty, heightProperty, boldProperty, pixelOffsetModeProperty;
         /// <summary>
         /// All types and members are resolved once here, from the same assembly as the passed
         /// Graphics. A member that cannot be found leaves its field null, and the failure only
@@ -88,6 +88,7 @@ namespace ReflectedDrawing
             widthProperty = sizeFType.GetProperty("Width");
             heightProperty = sizeFType.GetProperty("Height");
             smoothingModeProperty = graphicsType.GetProperty("SmoothingMode");
+            interpolationModeProperty = graphicsType.GetProperty("InterpolationMode");
             boldProperty = fontType.GetProperty("Bold");
             pixelOffsetModeProperty = graphicsType.GetProperty("PixelOffsetMode");
             drawEllipseMethod = graphicsType.GetMethod("DrawEllipse", new Type[] { penType, rectangleFType });
@@ -118,6 +119,8 @@ namespace ReflectedDrawing
         }
         internal void SetSmoothingMode(object graphics, int mode)
         { smoothingModeProperty.SetValue(graphics, mode, new object[] { }); }
+        internal void SetInterpolationMode(object graphics, int mode)
+        { interpolationModeProperty.SetValue(graphics, mode, new object[] { }); }
         internal void DrawFormattedString(object graphics, string text, object font, object brush, object point, object format)
         { drawStringFormatMethod.Invoke(graphics, new object[] { text, font, brush, point, format }); }
         internal void DrawString(object graphics, string text, object font, object brush, object point)

@@ -327,15 +327,9 @@ namespace NorvoZo.WPF.Barcode
             this.metafileDirty = true;
             this.dpiX = 96.0;
             this.dpiY = 96.0;
-            this.trialFontSize = 1.0;
 
             // Default size matches the 150x150 that MeasureOverride asks for.
             this.controlSize = new System.Windows.Size(150, 150);
-
-            this.license = (IComponentLicense)LicenseManager.Validate(typeof(ZenviRoControl), this);
-            // Trial mode, with watermark and reminder, applies when the validated license level is
-            // CODEBASE.
-            this.isTrial = (this.license.GetLicenseLevel() == LicenseLevel.CODEBASE);
 
             this.bounds = new RectangleInfo(0.0, 0.0, this.controlSize.Width, this.controlSize.Height);
             this.margins = new Margins(0F, 0F, 0F, 0F);
@@ -372,41 +366,6 @@ namespace NorvoZo.WPF.Barcode
             object backBrush = this.gdi.CreateBrush(this.ToColor(this.barcode.DocumentProperties.BackColor));
             this.gdi.FillRectangle(graphics, backBrush, this.gdi.CreateRectangle(0F, 0F, (float)(int)this.controlSize.Width, (float)(int)this.controlSize.Height));
 
-            if (this.isTrial)
-            {
-                // draw foreground
-                Color trialColor = this.watermark.Color;
-                trialColor.A = 150;
-                object textSize = this.gdi.MeasureString(graphics, "Trial Version",
-                          this.gdi.CreateFont((float)(12 * this.gdiFontScale)));
-
-                // max size in percent of the space
-                float heightRatio = (float)(this.controlSize.Height / 1.0) / this.gdi.GetWidth(textSize);
-                float widthRatio = (float)(this.controlSize.Width / 1.0) / this.gdi.GetWidth(textSize); 
-                float scale = Math.Min(widthRatio, heightRatio);
-
-                object textMatrix = this.gdi.CreateMatrix();
-                object format = this.gdi.CreateStringFormat();
-                
-                this.gdi.CenterAlignment(format);
-                
-                // The vertical start is lifted by half the scaled text height so the text is
-                // centred on the middle of the control.
-                object textPosition = this.gdi.CreatePoint((float)this.controlSize.Width / 2F, ((float)this.controlSize.Height / 2F) - (this.gdi.GetHeight(textSize)) * scale / 2F);
-                object rotationCenter = this.gdi.CreatePoint((float)this.controlSize.Width / 2F, (float)this.controlSize.Height / 2F);
-                
-                this.gdi.RotateAt(textMatrix, -45F, rotationCenter);
-                this.gdi.SetTransform(graphics, textMatrix);
-                this.gdi.DrawString(graphics, 
-                           "Trial Version", 
-                           this.gdi.CreateFont((float)(12 * this.gdiFontScale * scale)),
-                           this.gdi.CreateBrush(trialColor),
-                           textPosition,
-                           format);
-
-                this.gdi.DisposeObject(textMatrix);
-            }
-
             // apply the rotation to the barcode
             this.gdi.SetTransform(graphics, matrix);            
 
@@ -419,31 +378,6 @@ namespace NorvoZo.WPF.Barcode
             this.gdi.DisposeObject(matrix);
 
             return metafile;
-        }
-
-        void StartTrialTimer()
-        {
-            // check if a trial message should be on the control
-            if (this.isTrial && false == DesignerProperties.GetIsInDesignMode(this))
-            {
-                // The flag lives in TrialState, not on this instance, so only the first trial
-                // control rendered in the process starts the reminder timer.
-                if (TrialState.MessageShown == false)
-                {
-                    TrialState.MessageShown = true;
-
-                    // show trial message every 15 mins.
-                    this.trialTimer = new DispatcherTimer();
-
-                    this.trialTimer.Tick +=
-                        new EventHandler(this.StartTrialMessageTimer);
-
-                    // A 1 ms interval makes the first tick fire almost at once; that tick replaces
-                    // this timer with the one that shows the dialog.
-                    this.trialTimer.Interval = new TimeSpan(0, 0, 0, 0, 1);
-                    this.trialTimer.Start();
-                }
-            }
         }
 
         void UpdateResolution()
@@ -652,49 +586,6 @@ namespace NorvoZo.WPF.Barcode
             drawingContext.DrawRectangle(new SolidColorBrush(this.ToColor(this.barcode.DocumentProperties.BackColor)), null,
                     new Rect(0, 0, this.controlSize.Width * scaleX, this.controlSize.Height * scaleY));
 
-            if (this.isTrial)
-            {
-                // draw foreground
-                Color trialColor = this.watermark.Color;
-                trialColor.A = 150;
-
-                FormattedText trialText = new FormattedText(
-                    "Trial Version", CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
-                    new Typeface("Arial"), this.trialFontSize, new SolidColorBrush(trialColor));
-                trialText.SetFontWeight(FontWeights.Bold);
-
-                // Same fit as the GDI+ path, with a 0.995 divisor leaving the text slightly
-                // narrower than the limiting side. The first FormattedText at trialFontSize only
-                // measures the text; it is rebuilt below at the scaled size.
-                double heightRatio = this.controlSize.Height / 0.995 / trialText.Width;
-                double widthRatio = this.controlSize.Width / 0.995 / trialText.Width;
-                double scale = Math.Min(widthRatio, heightRatio);
-
-                Point textPosition = new Point(this.controlSize.Width / 2.0,
-                    (this.controlSize.Height / 2.0) - (trialText.Height) * scale / 2.0);
-
-                Point rotationCenter = new Point(this.controlSize.Width / 2.0,
-                    this.controlSize.Height / 2.0);
-
-                // A zero-sized control gives a scale of 0, and the watermark is then skipped.
-                if (scale > 0)
-                {
-                    trialText = new FormattedText("Trial Version", CultureInfo.CurrentCulture,
-                        FlowDirection.LeftToRight, new Typeface("Arial"), this.trialFontSize * scale,
-                        new SolidColorBrush(trialColor));
-
-                    trialText.TextAlignment = TextAlignment.Center;
-                    trialText.SetFontWeight(FontWeights.Bold);
-                    drawingContext.PushTransform(
-                        new RotateTransform(-45, rotationCenter.X, rotationCenter.Y));
-                    drawingContext.DrawText(trialText, textPosition);
-                    // Pushing +45 on top of -45 cancels the watermark rotation, so the barcode
-                    // below is rotated only by its own angle.
-                    drawingContext.PushTransform(
-                        new RotateTransform(45, rotationCenter.X, rotationCenter.Y));
-                }
-            }
-
             drawingContext.PushTransform(new RotateTransform(this.angle, center.X, center.Y));
 
             drawingContext.DrawImage(image, new Rect((float)offset.X, (float)offset.Y, this.barcodeSize.Width, this.barcodeSize.Height));
@@ -773,20 +664,9 @@ namespace NorvoZo.WPF.Barcode
 
         protected override void OnRender(DrawingContext drawingContext)
         {
-            // The reminder timer is started from rendering, not construction, so controls built in
-            // code but never shown do not start it.
-            this.StartTrialTimer();
-
             base.OnRender(drawingContext);
 
             this.RenderBarcode(drawingContext, this.barcodeImage, 1, 1);
-        }
-
-        void ShowTrialMessage(object sender, EventArgs e)
-        {
-            TrialVersionDialog dialog = new TrialVersionDialog();
-
-            dialog.ShowDialog();
         }
 
         protected override void OnInitialized(System.EventArgs e)
@@ -798,45 +678,12 @@ namespace NorvoZo.WPF.Barcode
             this.InitializeBarcode();
         }
 
-        void StartTrialMessageTimer(object sender, EventArgs e)
-        {
-            // Stopping the short timer makes its tick run only once.
-            this.trialTimer.Stop();
-
-            this.trialTimer = new DispatcherTimer();
-
-            this.trialTimer.Tick += new EventHandler(this.ShowTrialMessage);
-
-            this.trialTimer.Start();
-            // The dialog timer is given a 15-minute interval, so ticks after the first show the
-            // reminder every 15 minutes.
-            this.trialTimer.Interval = new TimeSpan(0, 0, 15, 0, 0);
-        }
-
         void OnSizeChanged(object sender, SizeChangedEventArgs e)
         {
           // update value
           this.controlSize = e.NewSize;
           // Always rebuilds the barcode, whatever isInitialized holds.
           this.UpdateBarcode();
-        }
-
-        string ILicensedComponent.GetProductKey()
-        {
-            return "5b703a73-48f0-11e2-a4f7-0013d350667c";
-        }
-
-        string ILicensedComponent.GetSerialNumber()
-        {
-            return "BWSerialNoXXX";
-        }
-
-        LicenseLevel ILicensedComponent.GetLicenseLevel(string serialNumber)
-        {
-            if (serialNumber == "BWSerialNoXXX")
-                return LicenseLevel.CODEBASE;
-
-            return LicenseLevel.RDCOM;
         }
 
         public void Load(System.IO.Stream stream)
@@ -893,8 +740,6 @@ namespace NorvoZo.WPF.Barcode
 
         public void PrintPaint(object graphics, object rect)
         {
-            this.StartTrialTimer();
-
             if (this.isInitialized == false)
                 this.InitializeBarcode();
 

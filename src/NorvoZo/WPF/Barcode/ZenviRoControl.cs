@@ -5,6 +5,7 @@ namespace NorvoZo.WPF.Barcode
 	using System.Windows.Media;
 	using System.ComponentModel;
 	using System.Windows.Media.Imaging;
+	using System.Windows.Threading;
 
 	using System.IO;
 	using System.Xml;
@@ -13,18 +14,20 @@ namespace NorvoZo.WPF.Barcode
 	using Bt = System.Drawing;
 
     using NorvoZo.Barcode;
+    using ReflectedDrawing;
 
     /// <summary>
     /// This Class implements a barcode control.
     /// </summary>
-    public class ZenviRoControl : FrameworkElement
+    [LicenseProvider(typeof(ComponentLicenseProvider))]
+    public class ZenviRoControl : FrameworkElement, ILicensedComponent
     {
         #region Fields
 
         internal NorvoZo.Barcode.ZenviRoCore core;
         private ImageSource m_imgSource;
         private SolidColorBrush m_brForeground;
-        private GraphicsEngine graphicEngine;
+        private GraphicsBridge graphicEngine;
         private int m_iAngle;
         private bool m_bFirst;
         private bool m_bInitial;
@@ -39,6 +42,12 @@ namespace NorvoZo.WPF.Barcode
         private Rect m_rBorderRect;
         private DoubleRect m_dRotatedImageRect;
         private BarcodeTypeSettings m_btbSettings;
+        private IComponentLicense license;
+        private bool isTrial;
+        private DispatcherTimer trialTimer;
+        private double trialFontSize;
+        private SolidColorBrush watermark = new SolidColorBrush(Colors.Gray);
+        private double gdiFontScale = 1.0;
 
         #endregion
 
@@ -55,10 +64,16 @@ namespace NorvoZo.WPF.Barcode
             m_padY = 96;
             m_padX = 96;
             m_lFontSize = 1.0;
+            this.trialFontSize = 1.0;
             
             // Matches the 150 x 150 that MeasureOverride asks for.
             m_size = new Size(150, 150);
             m_dRotatedImageRect = new DoubleRect(0, 0, m_size.Width, m_size.Height);
+
+            this.license = (IComponentLicense)LicenseManager.Validate(typeof(ZenviRoControl), this);
+            // Trial mode, with watermark and reminder, applies when the validated license level is
+            // CODEBASE.
+            this.isTrial = (this.license.GetLicenseLevel() == LicenseLevel.CODEBASE);
 
             core = new NorvoZo.Barcode.ZenviRoCore();
 
@@ -102,6 +117,10 @@ namespace NorvoZo.WPF.Barcode
 
         protected override void OnRender(DrawingContext drawingContext)
         {
+            // The reminder timer is started from rendering, not construction, so controls built in
+            // code but never shown do not start it.
+            this.StartTrialTimer();
+
             base.OnRender(drawingContext);
 
             PaintF(drawingContext, m_imgSource, 1, 1);
@@ -244,57 +263,92 @@ namespace NorvoZo.WPF.Barcode
         /// </summary>
         private object rotateImage(object p_oImage)
         {
-            object oMatrix = graphicEngine.Matrix_Get();
+            object oMatrix = graphicEngine.CreateMatrix();
 
             DoublePoint dpPosition = calcImagePosition((double)(m_iAngle % 360));
             double dX = dpPosition.X;
             double dY = dpPosition.Y;
 
-            object oCenter = graphicEngine.PointF_Get(
+            object oCenter = graphicEngine.CreatePointF(
                 (float)(dX + m_rBorderRect.Width / 2),
                 (float)(dY + m_rBorderRect.Height / 2));
 
-            graphicEngine.Matrix_RotateAt(oMatrix, (float)m_iAngle, oCenter);
+            graphicEngine.RotateMatrixAt(oMatrix, (float)m_iAngle, oCenter);
 
-            object bmpTmp = graphicEngine.Bitmap_Create(
+            object bmpTmp = graphicEngine.CreateMetafile(
                 0, 0,
                 (int)m_size.Width,
                 (int)m_size.Height);
 
-            object bgr_Tmp = graphicEngine.Graphics_FromImage(bmpTmp);
+            object bgr_Tmp = graphicEngine.GetImageGraphics(bmpTmp);
 
-            graphicEngine.Graphics_SmoothingMode(bgr_Tmp);
-            graphicEngine.Graphics_InterpolationMode(bgr_Tmp, 2);
+            graphicEngine.SetSmoothingMode(bgr_Tmp, 2);
+            graphicEngine.SetInterpolationMode(bgr_Tmp, 2);
 
             // The back colour is painted here and in PaintF, never into the barcode images
             // themselves.
-            object oBackBrush = graphicEngine.SolidBrush_Get(GetColorFromInternalColor(core.m_tbTextItem.BackColor));
+            object oBackBrush = graphicEngine.CreateSolidBrush(GetColorFromInternalColor(core.m_tbTextItem.BackColor));
 
-            graphicEngine.Graphics_FillRectangle(
+            graphicEngine.FillRectangle(
                 bgr_Tmp,
                 oBackBrush,
-                graphicEngine.RectangleF_Get(0f, 0f, (int)m_size.Width, (int)m_size.Height));
+                graphicEngine.CreateRectangleF(0f, 0f, (int)m_size.Width, (int)m_size.Height));
+
+            if (this.isTrial)
+            {
+                // draw foreground
+                Color trialColor = this.watermark.Color;
+                trialColor.A = 150;
+                object textSize = graphicEngine.MeasureText(bgr_Tmp, "Trial Version",
+                          graphicEngine.CreateFont((float)(12 * this.gdiFontScale)));
+
+                // max size in percent of the space
+                float heightRatio = (float)(m_size.Height / 1.0) / graphicEngine.GetWidth(textSize);
+                float widthRatio = (float)(m_size.Width / 1.0) / graphicEngine.GetWidth(textSize); 
+                float scale = Math.Min(widthRatio, heightRatio);
+
+                object textMatrix = graphicEngine.CreateMatrix();
+                object format = graphicEngine.CreateStringFormat();
+                
+                graphicEngine.SetAlignmentCenter(format);
+                
+                // The vertical start is lifted by half the scaled text height so the text is
+                // centred on the middle of the control.
+                object textPosition = graphicEngine.CreatePointF((float)m_size.Width / 2F, ((float)m_size.Height / 2F) - (graphicEngine.GetHeight(textSize)) * scale / 2F);
+                object rotationCenter = graphicEngine.CreatePointF((float)m_size.Width / 2F, (float)m_size.Height / 2F);
+                
+                graphicEngine.RotateMatrixAt(textMatrix, -45F, rotationCenter);
+                graphicEngine.SetTransform(bgr_Tmp, textMatrix);
+                graphicEngine.DrawFormattedString(bgr_Tmp, 
+                           "Trial Version", 
+                           graphicEngine.CreateFont((float)(12 * this.gdiFontScale * scale)),
+                           graphicEngine.CreateSolidBrush(trialColor),
+                           textPosition,
+                           format);
+
+                graphicEngine.DisposeMatrix(textMatrix);
+            }
 
             // The transform is set after the fill, so only the barcode copy is rotated, not the
             // background.
-            graphicEngine.Graphics_SetTransform(bgr_Tmp, oMatrix);
+            graphicEngine.SetTransform(bgr_Tmp, oMatrix);
 
-            object oDestRect = graphicEngine.RectangleF_Get(
+            object oDestRect = graphicEngine.CreateRectangleF(
                 (float)dX,
                 (float)dY,
                 (float)m_rBorderRect.Width,
                 (float)m_rBorderRect.Height);
 
-            object oSourceRect = graphicEngine.RectangleF_Get(
+            object oSourceRect = graphicEngine.CreateRectangleF(
                 (float)m_rBorderRect.X,
                 (float)m_rBorderRect.Y,
                 (float)m_rBorderRect.Width,
                 (float)m_rBorderRect.Height);
 
-            graphicEngine.Graphics_DrawImage(bgr_Tmp, p_oImage, oDestRect, oSourceRect);
+            graphicEngine.DrawImageWithUnit(bgr_Tmp, p_oImage, oDestRect, oSourceRect);
 
-            graphicEngine.Graphics_Delete(bgr_Tmp);
-            graphicEngine.Matrix_Delete(oMatrix);
+            graphicEngine.DisposeGraphics(bgr_Tmp);
+            graphicEngine.DisposeMatrix(oMatrix);
 
             return bmpTmp;
         }
@@ -601,7 +655,7 @@ namespace NorvoZo.WPF.Barcode
         private object drawBarcodeToImage(object p_goGraphics, DoubleRect p_dRotatedBoundingBox)
         {
             if (graphicEngine == null)
-                graphicEngine = new GraphicsEngine(p_goGraphics);
+                graphicEngine = new GraphicsBridge(p_goGraphics);
             
             DoubleSize zeSize = new DoubleSize(
                 p_dRotatedBoundingBox.Width +
@@ -610,17 +664,17 @@ namespace NorvoZo.WPF.Barcode
                 p_dRotatedBoundingBox.Height +
                 2 * p_dRotatedBoundingBox.Y);
             
-            object bmpTmp = graphicEngine.Bitmap_Create(
+            object bmpTmp = graphicEngine.CreateMetafile(
                 0, 0,
                 (int)m_dRotatedImageRect.Width,
                 (int)m_dRotatedImageRect.Height);
 
-            object bgr_Tmp = graphicEngine.Graphics_FromImage(bmpTmp);
+            object bgr_Tmp = graphicEngine.GetImageGraphics(bmpTmp);
 
-            graphicEngine.Graphics_SmoothingMode(bgr_Tmp);
+            graphicEngine.SetSmoothingMode(bgr_Tmp, 2);
 
             if(!core.m_bsSettings.m_bIs2DBarcode)
-                graphicEngine.Graphics_InterpolationMode(
+                graphicEngine.SetInterpolationMode(
                     bgr_Tmp, 
                     4);
 
@@ -640,7 +694,7 @@ namespace NorvoZo.WPF.Barcode
 
             m_rBorderRect = new Rect(fTmpX, fTmpY, zeSize.Width, zeSize.Height);
 
-            object oBrush = graphicEngine.SolidBrush_Get(GetColorFromInternalColor(core.m_tbTextItem.ForeColor));
+            object oBrush = graphicEngine.CreateSolidBrush(GetColorFromInternalColor(core.m_tbTextItem.ForeColor));
 
             bool hasVisibleText =
                 core.m_tbTextItem.ShowText &&
@@ -661,33 +715,33 @@ namespace NorvoZo.WPF.Barcode
                     (float)(m_lLineWidth * 1.5 * 8.3f * 72 / m_padX) :
                     (float)(m_lLineWidth * 8.3f * 72 / m_padX);
 
-                object oFont = graphicEngine.Font_Get(fFontSize);
-                object oTextSize = graphicEngine.Graphics_MeasureString(bgr_Tmp, core.m_tbTextItem.DisplayText, oFont);
+                object oFont = graphicEngine.CreateFont(fFontSize);
+                object oTextSize = graphicEngine.MeasureText(bgr_Tmp, core.m_tbTextItem.DisplayText, oFont);
 
                 if (hasVisibleText)
                 {
                     // Same shrink rule as on screen, measured with GDI+.
-                    while (graphicEngine.SizeF_Width(oTextSize) > zeSize.Width ||
-                        graphicEngine.SizeF_Height(oTextSize) > Math.Min(m_dRotatedImageRect.Height, m_dRotatedImageRect.Width) / 2.5)
+                    while (graphicEngine.GetWidth(oTextSize) > zeSize.Width ||
+                        graphicEngine.GetHeight(oTextSize) > Math.Min(m_dRotatedImageRect.Height, m_dRotatedImageRect.Width) / 2.5)
                     {
                         fFontSize--;
 
                         if (fFontSize < 0)
                             break;
 
-                        oFont = graphicEngine.Font_Get(fFontSize);
-                        oTextSize = graphicEngine.Graphics_MeasureString(bgr_Tmp, core.m_tbTextItem.DisplayText, oFont);
+                        oFont = graphicEngine.CreateFont(fFontSize);
+                        oTextSize = graphicEngine.MeasureText(bgr_Tmp, core.m_tbTextItem.DisplayText, oFont);
                     }
                 }
 
-                float fTextHeight = !hasVisibleText ? 0 : graphicEngine.SizeF_Height(oTextSize);
+                float fTextHeight = !hasVisibleText ? 0 : graphicEngine.GetHeight(oTextSize);
 
                 double dHeightCode = core.m_bsSettings.m_bIs2DBarcode ? m_lLineWidth : (m_dRotatedImageRect.Height - fTextHeight) / core.m_rcCheckSum.ucMaxBarsHeight;
                 double dWidthCode = core.m_bsSettings.m_bIs2DBarcode ? m_lLineWidth : dHeightCode;
 
                 double dMaxLineWidth = 0;
                 float fTextOffset = core.m_tbTextItem.TextAlignment == NorvoZo.Barcode.TextAlignment.Top &&
-                    hasVisibleText ? graphicEngine.SizeF_Height(oTextSize) : 0;
+                    hasVisibleText ? graphicEngine.GetHeight(oTextSize) : 0;
 
                 if (core.m_bsSettings.m_ctType != BarcodeType.MaxiCode)
                 {
@@ -695,14 +749,14 @@ namespace NorvoZo.WPF.Barcode
                     {
                         dMaxLineWidth = rRect.X + bioTmp.wX * m_lLineWidth;
 
-                        object oRect = graphicEngine.RectangleF_Get(
+                        object oRect = graphicEngine.CreateRectangleF(
                                 (float)dMaxLineWidth,
                                 (float)(fTextOffset + rRect.Y + bioTmp.wY * dWidthCode),
 
                                 (float)(bioTmp.wWidth * m_lLineWidth),
                                 (float)(bioTmp.wHeight * dHeightCode));
 
-                        graphicEngine.Graphics_FillRectangle(
+                        graphicEngine.FillRectangle(
                             bgr_Tmp,
                             oBrush,
                             oRect);
@@ -712,17 +766,17 @@ namespace NorvoZo.WPF.Barcode
 
                     if (hasVisibleText)
                     {
-                        object sfTmp = graphicEngine.StringFormat_Get();
-                        graphicEngine.StringFormat_CenterAlignment(sfTmp);
+                        object sfTmp = graphicEngine.CreateStringFormat();
+                        graphicEngine.SetAlignmentCenter(sfTmp);
 
                         double dTextY = core.m_tbTextItem.TextAlignment ==
                             NorvoZo.Barcode.TextAlignment.Bottom ? core.m_rcCheckSum.ucMaxBarsHeight * dHeightCode : 0;
 
-                        object oPoint = graphicEngine.PointF_Get(
+                        object oPoint = graphicEngine.CreatePointF(
                                 (float)(rRect.X + (dMaxLineWidth - rRect.X) / 2),
                                 (float)dTextY);
 
-                        graphicEngine.Graphics_DrawString(
+                        graphicEngine.DrawFormattedString(
                               bgr_Tmp,
                               core.m_tbTextItem.DisplayText,
                               oFont,
@@ -738,10 +792,10 @@ namespace NorvoZo.WPF.Barcode
                     // objects to be System.Drawing types.
                     foreach (FIMData d in core.m_rcCheckSum.m_arlFIMData)
                     {
-                        graphicEngine.Graphics_DrawEllipse(
+                        graphicEngine.DrawEllipse(
                                 bgr_Tmp,
                                 new Bt.Pen((Bt.SolidBrush)oBrush, (float)(m_lLineWidth * d.iWidth)),
-                                graphicEngine.RectangleF_Get(
+                                graphicEngine.CreateRectangleF(
                                     (float)(rRect.X + d.dRect.X * m_lLineWidth),
                                     (float)(rRect.Y + d.dRect.Y * dWidthCode),
 
@@ -754,7 +808,7 @@ namespace NorvoZo.WPF.Barcode
                         Bt.PointF[] arrPoints = new Bt.PointF[fimLineDat.arrPoints.Length];
 
                         for (int i = 0; i < arrPoints.Length; i++)
-                            arrPoints[i] = (Bt.PointF)graphicEngine.PointF_Get(
+                            arrPoints[i] = (Bt.PointF)graphicEngine.CreatePointF(
                                         (float)(rRect.X + fimLineDat.arrPoints[i].X * m_lLineWidth),
                                         (float)(rRect.Y + fimLineDat.arrPoints[i].Y * dWidthCode));
 
@@ -787,7 +841,7 @@ namespace NorvoZo.WPF.Barcode
                     else
                         dYPos = core.m_rcCheckSum.ucMaxBarsHeight * dHeightCode;
 
-                    object oRect = graphicEngine.RectangleF_Get(
+                    object oRect = graphicEngine.CreateRectangleF(
                             (float)(rRect.X +
                             item.wX * m_lLineWidth),
 
@@ -797,7 +851,7 @@ namespace NorvoZo.WPF.Barcode
                             (float)(item.wWidth * m_lLineWidth),
                             (float)dYPos);
 
-                    graphicEngine.Graphics_FillRectangle(
+                    graphicEngine.FillRectangle(
                        bgr_Tmp,
                        oBrush,
                        oRect);
@@ -805,22 +859,22 @@ namespace NorvoZo.WPF.Barcode
 
                 if (core.m_tbTextItem.ShowText)
                 {
-                    object sfTmp = graphicEngine.StringFormat_Get();
-                    graphicEngine.StringFormat_CenterAlignment(sfTmp);
+                    object sfTmp = graphicEngine.CreateStringFormat();
+                    graphicEngine.SetAlignmentCenter(sfTmp);
 
                     // Uses the m_lFontSize left by the last createDrawingImage, converted to
                     // points, so UpdateImage must have run for the current settings.
-                    object oFont = graphicEngine.Font_Get((float)(m_lFontSize * 72 / m_padX));
+                    object oFont = graphicEngine.CreateFont((float)(m_lFontSize * 72 / m_padX));
                     
                     foreach (BarcodeTextInfo tif in core.m_rcCheckSum.m_arlStrings)
                     {
-                        object oPoint = graphicEngine.PointF_Get(
+                        object oPoint = graphicEngine.CreatePointF(
                                         (float)(rRect.X +
                                         tif.wPosition.wX * m_lLineWidth),
 
                                         (float)dLastY);
 
-                        graphicEngine.Graphics_DrawString(
+                        graphicEngine.DrawFormattedString(
                               bgr_Tmp,
                               tif.sString,
                               oFont,
@@ -831,7 +885,7 @@ namespace NorvoZo.WPF.Barcode
                 }
             }
             // Only the graphics is released; the bitmap belongs to the caller.
-            graphicEngine.Graphics_Delete(bgr_Tmp);
+            graphicEngine.DisposeGraphics(bgr_Tmp);
             
             return bmpTmp;
         }
@@ -996,6 +1050,49 @@ namespace NorvoZo.WPF.Barcode
                 new SolidColorBrush(GetColorFromInternalColor(core.m_tbTextItem.BackColor)),
                 null,
                 new Rect(0, 0, m_size.Width * p_dStretchX, m_size.Height * p_dStretchY));
+
+            if (this.isTrial)
+            {
+                // draw foreground
+                Color trialColor = this.watermark.Color;
+                trialColor.A = 150;
+
+                FormattedText trialText = new FormattedText(
+                    "Trial Version", CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+                    new Typeface("Arial"), this.trialFontSize, new SolidColorBrush(trialColor));
+                trialText.SetFontWeight(FontWeights.Bold);
+
+                // Same fit as the GDI+ path, with a 0.995 divisor leaving the text slightly
+                // narrower than the limiting side. The first FormattedText at trialFontSize only
+                // measures the text; it is rebuilt below at the scaled size.
+                double heightRatio = m_size.Height / 0.995 / trialText.Width;
+                double widthRatio = m_size.Width / 0.995 / trialText.Width;
+                double scale = Math.Min(widthRatio, heightRatio);
+
+                Point textPosition = new Point(m_size.Width / 2.0,
+                    (m_size.Height / 2.0) - (trialText.Height) * scale / 2.0);
+
+                Point rotationCenter = new Point(m_size.Width / 2.0,
+                    m_size.Height / 2.0);
+
+                // A zero-sized control gives a scale of 0, and the watermark is then skipped.
+                if (scale > 0)
+                {
+                    trialText = new FormattedText("Trial Version", CultureInfo.CurrentCulture,
+                        FlowDirection.LeftToRight, new Typeface("Arial"), this.trialFontSize * scale,
+                        new SolidColorBrush(trialColor));
+
+                    trialText.TextAlignment = System.Windows.TextAlignment.Center;
+                    trialText.SetFontWeight(FontWeights.Bold);
+                    p_dcContext.PushTransform(
+                        new RotateTransform(-45, rotationCenter.X, rotationCenter.Y));
+                    p_dcContext.DrawText(trialText, textPosition);
+                    // Pushing +45 on top of -45 cancels the watermark rotation, so the barcode
+                    // below is rotated only by its own angle.
+                    p_dcContext.PushTransform(
+                        new RotateTransform(45, rotationCenter.X, rotationCenter.Y));
+                }
+            }
 
             p_dcContext.PushTransform(new RotateTransform(m_iAngle, ptCenter.X, ptCenter.Y));
 
@@ -1293,6 +1390,53 @@ namespace NorvoZo.WPF.Barcode
 
             return icColor;
         }
+        void StartTrialTimer()
+        {
+            // check if a trial message should be on the control
+            if (this.isTrial && false == DesignerProperties.GetIsInDesignMode(this))
+            {
+                // The flag lives in TrialState, not on this instance, so only the first trial
+                // control rendered in the process starts the reminder timer.
+                if (TrialState.MessageShown == false)
+                {
+                    TrialState.MessageShown = true;
+
+                    // show trial message every 15 mins.
+                    this.trialTimer = new DispatcherTimer();
+
+                    this.trialTimer.Tick +=
+                        new EventHandler(this.StartTrialMessageTimer);
+
+                    // A 1 ms interval makes the first tick fire almost at once; that tick replaces
+                    // this timer with the one that shows the dialog.
+                    this.trialTimer.Interval = new TimeSpan(0, 0, 0, 0, 1);
+                    this.trialTimer.Start();
+                }
+            }
+        }
+
+        void ShowTrialMessage(object sender, EventArgs e)
+        {
+            TrialVersionDialog dialog = new TrialVersionDialog();
+
+            dialog.ShowDialog();
+        }
+
+        void StartTrialMessageTimer(object sender, EventArgs e)
+        {
+            // Stopping the short timer makes its tick run only once.
+            this.trialTimer.Stop();
+
+            this.trialTimer = new DispatcherTimer();
+
+            this.trialTimer.Tick += new EventHandler(this.ShowTrialMessage);
+
+            this.trialTimer.Start();
+            // The dialog timer is given a 15-minute interval, so ticks after the first show the
+            // reminder every 15 minutes.
+            this.trialTimer.Interval = new TimeSpan(0, 0, 15, 0, 0);
+        }
+
         #endregion
 
         #region Serialization
@@ -1342,6 +1486,8 @@ namespace NorvoZo.WPF.Barcode
         /// </summary>
         public void PrintPaint(object graphics, object rect)
         {
+            this.StartTrialTimer();
+
             if (!m_bCompleteControlData)
                 UpdateControlData();
 
@@ -1356,7 +1502,7 @@ namespace NorvoZo.WPF.Barcode
                     m_bFirst = false;
                 }
 
-                graphicEngine.Graphics_DrawImage(
+                graphicEngine.DrawImageRect(
                         graphics,
                         m_oBinaryImage,
                         rect);
@@ -1526,6 +1672,9 @@ namespace NorvoZo.WPF.Barcode
         public void SaveImage(string imageFileName, 
             Bt.Imaging.ImageFormat format)
         {
+            if (!m_bCompleteControlData)
+                UpdateControlData();
+
             var fs = new FileStream(imageFileName, 
                 FileMode.Create
                 );
@@ -1575,6 +1724,9 @@ namespace NorvoZo.WPF.Barcode
 
         public void SaveImage(Stream imageStream, Bt.Imaging.ImageFormat format)
         {
+            if (!m_bCompleteControlData)
+                UpdateControlData();
+
             if (m_bFirst || m_oBinaryImage == null)
             {			
                 this.preparePrintImage(
@@ -1652,6 +1804,27 @@ namespace NorvoZo.WPF.Barcode
             bEnc.Save(imageStream);
         }
         #endregion
+
+        #endregion
+
+        #region Licence
+        string ILicensedComponent.GetProductKey()
+        {
+            return "5b703a73-48f0-11e2-a4f7-0013d350667c";
+        }
+
+        string ILicensedComponent.GetSerialNumber()
+        {
+            return "BWSerialNoXXX";
+        }
+
+        LicenseLevel ILicensedComponent.GetLicenseLevel(string serialNumber)
+        {
+            if (serialNumber == "BWSerialNoXXX")
+                return LicenseLevel.CODEBASE;
+
+            return LicenseLevel.RDCOM;
+        }
 
         #endregion
 
