@@ -47,19 +47,5 @@ namespace NorvoZo.Barcode.Tests
             Assert.All(core.m_rcCheckSum.m_arlCodeBarsWidth, bar => Assert.Equal(0, bar.wY % 3));
             Assert.Equal(core.m_rcCheckSum.ucMaxBarsHeight, core.m_tbTextItem.CodeHeight);
         }
-
-        [Fact]
-        public void ShowCheckValueDropsTheEan13CheckDigitFromTheText()
-        {
-            ZenviRoCore core = Symbols.Encode(BarcodeType.EAN13, "400638133393");
-            Assert.True(core.m_tbTextItem.HasCheckValue);
-            core.m_tbTextItem.ShowCheckValue = false;
-            core.setBarcodeType(core.m_tbTextItem.Text);
-            Assert.Equal("400638133393", core.m_tbTextItem.DisplayText);
-            Assert.Equal(12, core.m_rcCheckSum.m_arlStrings.Count);
-
-            core.setBarcodeType(BarcodeType.PDF417);
-            Assert.False(core.m_tbTextItem.HasCheckValue);
-        }
     }
 }

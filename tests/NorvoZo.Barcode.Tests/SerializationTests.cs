@@ -75,7 +75,7 @@ namespace NorvoZo.Barcode.Tests
         }
 
         [Fact]
-        public void ShowCheckValueEncodesAgainRedrawsAndNotifies()
+        public void ShowCheckValueEncodesAgainRedrawsAndNotifiesAndFollowsTheType()
         {
             FakeControl control = new FakeControl();
             ZenviRoCore core = Core(control);
@@ -88,7 +88,12 @@ namespace NorvoZo.Barcode.Tests
 
             Assert.Equal("ShowCheckValue", changed);
             Assert.Equal(1, control.Updates);
+            Assert.Equal("400638133393", core.m_tbTextItem.DisplayText);
             Assert.Equal(12, core.m_rcCheckSum.m_arlStrings.Count);
+
+            Assert.True(settings.HasCheckValue);
+            core.setBarcodeType(BarcodeType.PDF417);
+            Assert.False(settings.HasCheckValue);
         }
     }
 }

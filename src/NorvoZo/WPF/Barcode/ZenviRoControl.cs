@@ -1390,6 +1390,7 @@ namespace NorvoZo.WPF.Barcode
 
             return icColor;
         }
+
         void StartTrialTimer()
         {
             // check if a trial message should be on the control
