@@ -86,17 +86,17 @@ namespace NorvoZo.Barcode
                 if (iDigits >= 9)
                 {
                     // Nine digits as a 30-bit number in five codewords.
-                    int iValue = int.Parse(p_sText.Substring(i, 9));
+                    int iNumber = int.Parse(p_sText.Substring(i, 9));
                     lstCodewords.Add(m_iNumericShift);
                     for (int s = 24; s >= 0; s -= 6)
-                        lstCodewords.Add(iValue >> s & 63);
+                        lstCodewords.Add(iNumber >> s & 63);
                     i += 8;
                     continue;
                 }
 
                 char c = p_sText[i];
-                int iValue2 = m_arrSets[iSet].IndexOf(c);
-                if (iValue2 < 0)
+                int iValue = m_arrSets[iSet].IndexOf(c);
+                if (iValue < 0)
                 {
                     int iTarget = 0;
                     while (m_arrSets[iTarget].IndexOf(c) < 0)
@@ -117,9 +117,9 @@ namespace NorvoZo.Barcode
                         lstCodewords.Add(m_arrSets[iTarget].IndexOf(c));
                         continue;
                     }
-                    iValue2 = m_arrSets[iSet].IndexOf(c);
+                    iValue = m_arrSets[iSet].IndexOf(c);
                 }
-                lstCodewords.Add(iValue2);
+                lstCodewords.Add(iValue);
             }
             return lstCodewords;
         }
@@ -136,10 +136,11 @@ namespace NorvoZo.Barcode
 
             // Primary message: ten data and ten check codewords. Secondary message: 84 data
             // codewords, then the check codewords of its even and its odd positions, interleaved.
+            ReedSolomonEncoder rsEncoder = new ReedSolomonEncoder(GenericGF.MAXICODE_FIELD_64);
             int[] arrCodewords = new int[144];
             int[] arrPrimary = new int[20];
             lstMessage.CopyTo(0, arrPrimary, 0, 10);
-            new ReedSolomonEncoder(ZXing.Common.ReedSolomon.GenericGF.MAXICODE_FIELD_64).encode(arrPrimary, 10);
+            rsEncoder.encode(arrPrimary, 10);
             Array.Copy(arrPrimary, arrCodewords, 20);
             lstMessage.CopyTo(10, arrCodewords, 20, 84);
             for (int iParity = 0; iParity < 2; iParity++)
@@ -147,7 +148,7 @@ namespace NorvoZo.Barcode
                 int[] arrHalf = new int[62];
                 for (int i = 0; i < 42; i++)
                     arrHalf[i] = lstMessage[10 + 2 * i + iParity];
-                new ReedSolomonEncoder(ZXing.Common.ReedSolomon.GenericGF.MAXICODE_FIELD_64).encode(arrHalf, 20);
+                rsEncoder.encode(arrHalf, 20);
                 for (int i = 0; i < 20; i++)
                     arrCodewords[104 + 2 * i + iParity] = arrHalf[42 + i];
             }

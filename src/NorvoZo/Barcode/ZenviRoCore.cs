@@ -23,6 +23,7 @@ namespace NorvoZo.Barcode
         private const int m_iShortBarHeight = 45;
         /// <summary>Separates the GS1 element strings in the text handed to the Code 128 writer.</summary>
         private const char m_cFnc1 = '\u00f1';
+        private static readonly XmlSerializer m_xsSerializer = new XmlSerializer(typeof(ZenviRoControlSerializationData));
         private static readonly Regex m_rxGs1 = new Regex(@"^(\(\d{2,4}\)[\x20-\x27\x2A-\x7E]+)+$");
 
         public TextItem m_tbTextItem = new TextItem();
@@ -309,7 +310,7 @@ namespace NorvoZo.Barcode
 
         public void Save(Stream p_sStream, SerializationFormat p_sfFormat)
         {
-            new XmlSerializer(typeof(ZenviRoControlSerializationData)).Serialize(p_sStream, createSerializationData());
+            m_xsSerializer.Serialize(p_sStream, createSerializationData());
         }
 
         public void Save(string p_sFileName, SerializationFormat p_sfFormat)
@@ -320,12 +321,12 @@ namespace NorvoZo.Barcode
 
         public void Save(TextWriter p_twWriter)
         {
-            new XmlSerializer(typeof(ZenviRoControlSerializationData)).Serialize(p_twWriter, createSerializationData());
+            m_xsSerializer.Serialize(p_twWriter, createSerializationData());
         }
 
         public void Save(XmlWriter p_xwWriter)
         {
-            new XmlSerializer(typeof(ZenviRoControlSerializationData)).Serialize(p_xwWriter, createSerializationData());
+            m_xsSerializer.Serialize(p_xwWriter, createSerializationData());
         }
 
         public void Load(Stream p_sStream, SerializationFormat p_sfFormat)
@@ -372,7 +373,7 @@ namespace NorvoZo.Barcode
             ZenviRoControlSerializationData sdData;
             try
             {
-                sdData = (ZenviRoControlSerializationData)new XmlSerializer(typeof(ZenviRoControlSerializationData)).Deserialize(p_xrReader);
+                sdData = (ZenviRoControlSerializationData)m_xsSerializer.Deserialize(p_xrReader);
             }
             catch (InvalidOperationException e)
             {
