@@ -153,15 +153,20 @@ namespace ReflectedDrawing
         {
             System.Drawing.Rectangle bounds = new Rectangle(x, y, width, height);
             object referenceGraphics = GetHwndGraphics();
-            // The device context stays held until ReleaseHdc below. No drawing through
-            // referenceGraphics may happen in between.
+            // The device context stays held until ReleaseHdc below, also when the constructor
+            // throws. No drawing through referenceGraphics may happen in between.
             IntPtr hdc = (IntPtr)getHdcMethod.Invoke(referenceGraphics, new object[] { }); metafileFrameUnitType.GetMembers();
-            // The constructor is chosen by its position in GetConstructors, so the argument list
-            // must match whichever overload sits at that position.
-            object metafile = metafileType.GetConstructors()[36].Invoke(new object[] { new System.IO.MemoryStream(), hdc, bounds, 2 * 1 });
-            // Release must come before Dispose, because the handle belongs to this Graphics.
-            releaseHdcMethod.Invoke(referenceGraphics, new object[] { }); disposeMethod.Invoke(referenceGraphics, new object[] { });
-            return metafile;
+            try
+            {
+                // The (Stream, IntPtr, Rectangle, MetafileFrameUnit) constructor, with the frame
+                // in pixels.
+                return metafileType.GetConstructor(new Type[] { typeof(System.IO.Stream), typeof(IntPtr), rectangleType, metafileFrameUnitType }).Invoke(new object[] { new System.IO.MemoryStream(), hdc, bounds, 2 * 1 });
+            }
+            finally
+            {
+                // Release must come before Dispose, because the handle belongs to this Graphics.
+                releaseHdcMethod.Invoke(referenceGraphics, new object[] { }); disposeMethod.Invoke(referenceGraphics, new object[] { });
+            }
         }
         internal object CreatePointF(float x, float y)
         { return pointFType.GetConstructors()[0].Invoke(new object[] { x, y }); }

@@ -551,12 +551,12 @@ namespace NorvoZo.WPF.Barcode
                         top = this.controlSize.Height / 2.0 - this.barcodeImage.Height / 2.0;
                     }
                     break;
-                case Alignment.BottomCenter:
+                case Alignment.BottomLeft:
                     {
                         top = this.controlSize.Height - this.barcodeImage.Height - top;
                     }
                     break;
-                case Alignment.BottomLeft:
+                case Alignment.BottomCenter:
                     {
                         left = this.controlSize.Width / 2.0 - this.barcodeImage.Width / 2.0;
                         top = this.controlSize.Height - this.barcodeImage.Height - top;
@@ -580,7 +580,8 @@ namespace NorvoZo.WPF.Barcode
         {
             // apply transforms
             OffsetPoint offset = this.GetOffset((double)(this.angle % 360));
-            Point center = new Point(offset.X + this.barcodeSize.Width * scaleX / 2.0, offset.Y + this.barcodeSize.Height * scaleX / 2.0);
+            offset = new OffsetPoint(offset.X * scaleX, offset.Y * scaleY);
+            Point center = new Point(offset.X + this.barcodeSize.Width * scaleX / 2.0, offset.Y + this.barcodeSize.Height * scaleY / 2.0);
 
             // fill with backcolor
             drawingContext.DrawRectangle(new SolidColorBrush(this.ToColor(this.barcode.DocumentProperties.BackColor)), null,
@@ -588,7 +589,8 @@ namespace NorvoZo.WPF.Barcode
 
             drawingContext.PushTransform(new RotateTransform(this.angle, center.X, center.Y));
 
-            drawingContext.DrawImage(image, new Rect((float)offset.X, (float)offset.Y, this.barcodeSize.Width, this.barcodeSize.Height));
+            drawingContext.DrawImage(image, new Rect((float)offset.X, (float)offset.Y, this.barcodeSize.Width * scaleX, this.barcodeSize.Height * scaleY));
+            drawingContext.Pop();
 
             return drawingContext;
         }
@@ -654,10 +656,13 @@ namespace NorvoZo.WPF.Barcode
 
         protected override Size MeasureOverride(Size availableSize)
         {
-            // Asks for 150x150, or takes all of the available size when either side is smaller.
-            // Example: 100x400 available returns 100x400.
+            // Asks for 150x150, or takes all of the available size when either side is smaller,
+            // with 150 in place of an unbounded side.
+            // Example: 100x400 available returns 100x400, 100 x infinity returns 100x150.
             if (availableSize.Width < 150F || availableSize.Height < 150F)
-                return availableSize;
+                return new Size(
+                    double.IsInfinity(availableSize.Width) ? 150F : availableSize.Width,
+                    double.IsInfinity(availableSize.Height) ? 150F : availableSize.Height);
 
             return new Size(150F, 150F);
         }
@@ -766,7 +771,7 @@ namespace NorvoZo.WPF.Barcode
             if (this.isInitialized == false)
                 this.InitializeBarcode();
 
-            // The same stretch factor is applied to both axes.
+            // The same stretch factor scales the background and the barcode on both axes.
             this.RenderBarcode(drawingContext, this.barcodeImage, stretchFactor, stretchFactor);
         }
 
@@ -829,54 +834,54 @@ namespace NorvoZo.WPF.Barcode
             if (this.isInitialized == false)
                 this.InitializeBarcode();
 
-            var stream = new System.IO.FileStream(imageFileName, IO.FileMode.Create);
-
-            this.SaveImage(stream, format);
-
-            stream.Close();
+            using (var stream = new System.IO.FileStream(imageFileName, IO.FileMode.Create))
+                this.SaveImage(stream, format);
         }
 
         public void SaveImage(string imageFileName,
             System.Drawing.Imaging.ImageFormat format)
         {
-            var stream = new System.IO.FileStream(imageFileName, IO.FileMode.Create);
+            using (var stream = new System.IO.FileStream(imageFileName, IO.FileMode.Create))
+            {
+                if (this.metafileDirty || this.metafile == null)
+                {
+                    using (var screenGraphics = System.Drawing.Graphics.FromHwndInternal(System.IntPtr.Zero))
+                        this.PrepareBarcodeDrawing(screenGraphics);
+                    this.metafile = this.CreateMetafile(this.barcodeDrawing);
+                    this.metafileDirty = false;
+                }
 
-            if (this.metafileDirty || this.metafile == null)
-            {
-                this.PrepareBarcodeDrawing(System.Drawing.Graphics.FromHwndInternal(System.IntPtr.Zero));
-                this.metafile = this.CreateMetafile(this.barcodeDrawing);
-                this.metafileDirty = false;
-            }
+                // EMF output records a new metafile against the screen device context, writing into
+                // the stream, and replays the cached metafile into it; other formats are encoded
+                // through Metafile.Save.
+                if (format.Guid == System.Drawing.Imaging.ImageFormat.Emf.Guid)
+                {
+                    var graphics = System.Drawing.Graphics.FromHwndInternal(System.IntPtr.Zero);
+                    var hdc = graphics.GetHdc();
+                    var emf = new System.Drawing.Imaging.Metafile(stream, hdc);
+                    graphics.ReleaseHdc();
+                    graphics.Dispose();
+                    graphics = System.Drawing.Graphics.FromImage(emf);
+                    graphics.DrawImage(
+                        (System.Drawing.Imaging.Metafile)this.metafile,
+                        new System.Drawing.Point(0, 0));
+                    graphics.Dispose();
+                    emf.Dispose();
+                }
+                else if (format.Guid == System.Drawing.Imaging.ImageFormat.Wmf.Guid)
+                {
+                    // The file is closed before throwing, so the handle is released, but the file
+                    // created above is left behind.
+                    stream.Close();
+                    throw new System.NotSupportedException();
+                }
+                else
+                {
+                    ((System.Drawing.Imaging.Metafile)this.metafile).Save(stream, format);
+                }
 
-            // EMF output records a new metafile against the screen device context, writing into
-            // the stream, and replays the cached metafile into it; other formats are encoded
-            // through Metafile.Save.
-            if (format.Guid == System.Drawing.Imaging.ImageFormat.Emf.Guid)
-            {
-                var graphics = System.Drawing.Graphics.FromHwndInternal(System.IntPtr.Zero);
-                var hdc = graphics.GetHdc();
-                var emf = new System.Drawing.Imaging.Metafile(stream, hdc);
-                graphics.ReleaseHdc();
-                graphics.Dispose();
-                graphics = System.Drawing.Graphics.FromImage(emf);
-                graphics.DrawImage(
-                    (System.Drawing.Imaging.Metafile)this.metafile,
-                    new System.Drawing.Point(0, 0));
-                graphics.Dispose();
-            }
-            else if (format.Guid == System.Drawing.Imaging.ImageFormat.Wmf.Guid)
-            {
-                // The file is closed before throwing, so the handle is released, but the file
-                // created above is left behind.
                 stream.Close();
-                throw new System.NotSupportedException();
             }
-            else
-            {
-                ((System.Drawing.Imaging.Metafile)this.metafile).Save(stream, format);
-            }
-
-            stream.Close();
         }
 
         public void SaveImage(System.IO.Stream imageStream,
@@ -884,7 +889,8 @@ namespace NorvoZo.WPF.Barcode
         {
             if (this.metafileDirty || this.metafile == null)
             {
-                this.PrepareBarcodeDrawing(System.Drawing.Graphics.FromHwndInternal(System.IntPtr.Zero));
+                using (var screenGraphics = System.Drawing.Graphics.FromHwndInternal(System.IntPtr.Zero))
+                    this.PrepareBarcodeDrawing(screenGraphics);
                 this.metafile = this.CreateMetafile(this.barcodeDrawing);
                 this.metafileDirty = false;
             }
@@ -901,6 +907,7 @@ namespace NorvoZo.WPF.Barcode
                     (System.Drawing.Imaging.Metafile)this.metafile,
                     new System.Drawing.Point(0, 0));
                 graphics.Dispose();
+                emf.Dispose();
             }
             else if (format.Guid == System.Drawing.Imaging.ImageFormat.Wmf.Guid)
             {
@@ -929,9 +936,9 @@ namespace NorvoZo.WPF.Barcode
                 this.RenderBarcode(drawingContext, this.barcodeImage, 1, 1);
             }
 
-            // Pixel size is the control size truncated to whole pixels, at the dpi last found by
-            // UpdateResolution.
-            var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)this.controlSize.Width, (int)this.controlSize.Height,
+            // Pixel size is the control size at the dpi last found by UpdateResolution, truncated to
+            // whole pixels.
+            var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)(this.controlSize.Width * this.dpiX / 96), (int)(this.controlSize.Height * this.dpiY / 96),
                  this.dpiX, this.dpiY, System.Windows.Media.PixelFormats.Default);
 
             bitmap.Render(visual);

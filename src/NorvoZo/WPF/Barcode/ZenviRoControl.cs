@@ -104,7 +104,7 @@ namespace NorvoZo.WPF.Barcode
 
         /// <summary>
         /// Asks for 150 x 150 when at least that much is offered, otherwise for the whole available
-        /// size.
+        /// size, with 150 in place of an unbounded side.
         /// </summary>
         protected override Size MeasureOverride(Size availableSize)
         {
@@ -112,7 +112,9 @@ namespace NorvoZo.WPF.Barcode
                 availableSize.Height >= 150)
                 return new Size(150, 150);
             
-            return availableSize;
+            return new Size(
+                double.IsInfinity(availableSize.Width) ? 150 : availableSize.Width,
+                double.IsInfinity(availableSize.Height) ? 150 : availableSize.Height);
         }
 
         protected override void OnRender(DrawingContext drawingContext)
@@ -211,7 +213,7 @@ namespace NorvoZo.WPF.Barcode
             DoubleRect rBb = calcRotatedBarcodeBoundingBox();
 
             m_imgSource = createDrawingImage(rBb);
-            // Marks the cached print bitmap as stale, so PrintPaint and the System.Drawing
+            // Marks the cached print metafile as stale, so PrintPaint and the System.Drawing
             // SaveImage overloads rebuild it.
             m_bFirst = true;
             
@@ -219,7 +221,7 @@ namespace NorvoZo.WPF.Barcode
         }
 
         /// <summary>
-        /// Same geometry steps as UpdateImage, but the result is a System.Drawing bitmap kept in
+        /// Same geometry steps as UpdateImage, but the result is a System.Drawing metafile kept in
         /// m_oGraphicsImage for printing and export. It also overwrites m_rBorderRect, which
         /// rotateImage then reads.
         /// </summary>
@@ -256,10 +258,10 @@ namespace NorvoZo.WPF.Barcode
         }
 
         /// <summary>
-        /// Rotates the unrotated print bitmap about the centre of the border rectangle at its
-        /// aligned position. The result goes onto a new bitmap of the control size, filled with the
+        /// Rotates the unrotated print metafile about the centre of the border rectangle at its
+        /// aligned position. The result goes onto a new metafile of the control size, filled with the
         /// back colour. The graphics and matrix are released here, and the caller keeps the
-        /// returned bitmap in m_oBinaryImage.
+        /// returned metafile in m_oBinaryImage.
         /// </summary>
         private object rotateImage(object p_oImage)
         {
@@ -648,7 +650,7 @@ namespace NorvoZo.WPF.Barcode
         }
 
         /// <summary>
-        /// System.Drawing counterpart of createDrawingImage, for printing and export. The bitmap
+        /// System.Drawing counterpart of createDrawingImage, for printing and export. The metafile
         /// has the size of m_dRotatedImageRect, and rotateImage later places it within the control
         /// size. The engine is created on the first call from the graphics passed in, then reused.
         /// </summary>
@@ -884,7 +886,7 @@ namespace NorvoZo.WPF.Barcode
                     }
                 }
             }
-            // Only the graphics is released; the bitmap belongs to the caller.
+            // Only the graphics is released; the metafile belongs to the caller.
             graphicEngine.DisposeGraphics(bgr_Tmp);
             
             return bmpTmp;
@@ -1033,18 +1035,18 @@ namespace NorvoZo.WPF.Barcode
 
         /// <summary>
         /// Paints the back colour over the whole control, then draws the image rotated about its
-        /// own centre at the aligned position. The rotation is pushed after the fill, so the
-        /// background stays unrotated.
+        /// own centre at the aligned position, both scaled by the stretch factors. The rotation is
+        /// pushed after the fill, so the background stays unrotated, and popped after the image.
         /// </summary>
         private DrawingContext PaintF(DrawingContext p_dcContext, ImageSource p_imgSource, double p_dStretchX, double p_dStretchY)
         {
             DoublePoint dpPosition = calcImageSourcePosition((double)(m_iAngle % 360));
-            double dX = dpPosition.X;
-            double dY = dpPosition.Y;
+            double dX = dpPosition.X * p_dStretchX;
+            double dY = dpPosition.Y * p_dStretchY;
 
             Point ptCenter = new Point(
                 dX + m_rBorderRect.Width * p_dStretchX / 2,
-                dY + m_rBorderRect.Height * p_dStretchX / 2);
+                dY + m_rBorderRect.Height * p_dStretchY / 2);
 
             p_dcContext.DrawRectangle(
                 new SolidColorBrush(GetColorFromInternalColor(core.m_tbTextItem.BackColor)),
@@ -1087,16 +1089,15 @@ namespace NorvoZo.WPF.Barcode
                     p_dcContext.PushTransform(
                         new RotateTransform(-45, rotationCenter.X, rotationCenter.Y));
                     p_dcContext.DrawText(trialText, textPosition);
-                    // Pushing +45 on top of -45 cancels the watermark rotation, so the barcode
-                    // below is rotated only by its own angle.
-                    p_dcContext.PushTransform(
-                        new RotateTransform(45, rotationCenter.X, rotationCenter.Y));
+                    // Popping the -45 rotation leaves the barcode below rotated only by its own angle.
+                    p_dcContext.Pop();
                 }
             }
 
             p_dcContext.PushTransform(new RotateTransform(m_iAngle, ptCenter.X, ptCenter.Y));
 
-            p_dcContext.DrawImage(p_imgSource, new Rect((float)dX, (float)dY, m_rBorderRect.Width, m_rBorderRect.Height));
+            p_dcContext.DrawImage(p_imgSource, new Rect((float)dX, (float)dY, m_rBorderRect.Width * p_dStretchX, m_rBorderRect.Height * p_dStretchY));
+            p_dcContext.Pop();
 
             return p_dcContext;
         }
@@ -1481,7 +1482,7 @@ namespace NorvoZo.WPF.Barcode
         
         #region public functions
         /// <summary>
-        /// Draws the cached rotated bitmap, which is rebuilt only when m_bFirst is set or none
+        /// Draws the cached rotated metafile, which is rebuilt only when m_bFirst is set or none
         /// exists yet. Any exception inside is rethrown as this ArgumentException, whatever its
         /// cause.
         /// </summary>
@@ -1515,8 +1516,8 @@ namespace NorvoZo.WPF.Barcode
         }
 
         /// <summary>
-        /// The stretch factor scales the painted background, and the same value is used for both
-        /// axes.
+        /// The stretch factor scales the background and the barcode, and the same value is used for
+        /// both axes.
         /// </summary>
         public void PrintPaint(DrawingContext drawingContext, double stretchFactor)
         {
@@ -1663,11 +1664,10 @@ namespace NorvoZo.WPF.Barcode
             if (!m_bCompleteControlData)
                 UpdateControlData();
 
-            var fs = new FileStream(imageFileName,
+            using (var fs = new FileStream(imageFileName,
                 FileMode.Create
-                );
-            SaveImage(fs, format);
-            fs.Close();
+                ))
+                SaveImage(fs, format);
         }
 
         public void SaveImage(string imageFileName, 
@@ -1676,51 +1676,53 @@ namespace NorvoZo.WPF.Barcode
             if (!m_bCompleteControlData)
                 UpdateControlData();
 
-            var fs = new FileStream(imageFileName, 
+            using (var fs = new FileStream(imageFileName, 
                 FileMode.Create
-                );
-
-            // The cached rotated bitmap is reused when current, as in PrintPaint.
-            if (m_bFirst || m_oBinaryImage == null)
+                ))
             {
-                this.preparePrintImage(
-                Bt.Graphics.FromHwndInternal(IntPtr.Zero));
+                // The cached rotated metafile is reused when current, as in PrintPaint.
+                if (m_bFirst || m_oBinaryImage == null)
+                {
+                    using (Bt.Graphics grScreen = Bt.Graphics.FromHwndInternal(IntPtr.Zero))
+                        this.preparePrintImage(grScreen);
 
-                m_oBinaryImage = rotateImage(m_oGraphicsImage);
+                    m_oBinaryImage = rotateImage(m_oGraphicsImage);
 
-                m_bFirst = false;						
-            }
+                    m_bFirst = false;						
+                }
 
-            // We handle EMF files here
-            if (format.Guid == System.Drawing.Imaging.ImageFormat.Emf.Guid)
-            {
-                // A metafile needs a reference device context, which the screen graphics provides.
-                // The handle is released before drawing into the metafile, and disposing the
-                // metafile's graphics ends the recording.
-                Bt.Graphics gr = Bt.Graphics.FromHwndInternal(IntPtr.Zero);
+                // We handle EMF files here
+                if (format.Guid == System.Drawing.Imaging.ImageFormat.Emf.Guid)
+                {
+                    // A metafile needs a reference device context, which the screen graphics provides.
+                    // The handle is released before drawing into the metafile, and disposing the
+                    // metafile's graphics ends the recording.
+                    Bt.Graphics gr = Bt.Graphics.FromHwndInternal(IntPtr.Zero);
 
-                IntPtr context = gr.GetHdc();
-                var meta = new Bt.Imaging.Metafile(fs, context);
+                    IntPtr context = gr.GetHdc();
+                    var meta = new Bt.Imaging.Metafile(fs, context);
 
-                gr.ReleaseHdc();
-                gr.Dispose();
-                gr = Bt.Graphics.FromImage(meta);
+                    gr.ReleaseHdc();
+                    gr.Dispose();
+                    gr = Bt.Graphics.FromImage(meta);
 
-                gr.DrawImage((Bt.Imaging.Metafile)m_oBinaryImage,
-                    new Bt.Point(0, 0));
+                    gr.DrawImage((Bt.Imaging.Metafile)m_oBinaryImage,
+                        new Bt.Point(0, 0));
 
-                gr.Dispose();
-            }
-            else if (format.Guid == System.Drawing.Imaging.ImageFormat.Wmf.Guid)
-            {
-                // WMF is refused, and the file is closed first so its handle isn't left open.
-                fs.Close();
-                throw new NotSupportedException();
-            }
-            else
-                ((Bt.Imaging.Metafile)m_oBinaryImage).Save(fs, format);
+                    gr.Dispose();
+                    meta.Dispose();
+                }
+                else if (format.Guid == System.Drawing.Imaging.ImageFormat.Wmf.Guid)
+                {
+                    // WMF is refused, and the file is closed first so its handle isn't left open.
+                    fs.Close();
+                    throw new NotSupportedException();
+                }
+                else
+                    ((Bt.Imaging.Metafile)m_oBinaryImage).Save(fs, format);
             
-            fs.Close();
+                fs.Close();
+            }
         }
 
         public void SaveImage(Stream imageStream, Bt.Imaging.ImageFormat format)
@@ -1730,8 +1732,8 @@ namespace NorvoZo.WPF.Barcode
 
             if (m_bFirst || m_oBinaryImage == null)
             {			
-                this.preparePrintImage(
-                Bt.Graphics.FromHwndInternal(IntPtr.Zero));
+                using (Bt.Graphics grScreen = Bt.Graphics.FromHwndInternal(IntPtr.Zero))
+                    this.preparePrintImage(grScreen);
 
                 m_oBinaryImage = rotateImage(m_oGraphicsImage);
 
@@ -1754,6 +1756,7 @@ namespace NorvoZo.WPF.Barcode
                     new Bt.Point(0, 0));
 
                 gr.Dispose();
+                meta.Dispose();
                 
                 // The stream stays open for the caller.
                 return;
@@ -1767,7 +1770,7 @@ namespace NorvoZo.WPF.Barcode
 
         /// <summary>
         /// Renders the same painting as OnRender into a bitmap of the control size at the current
-        /// DPI, then encodes it in the chosen format.
+        /// DPI, in pixels at that DPI, then encodes it in the chosen format.
         /// </summary>
         public void SaveImage(System.IO.Stream imageStream, ImageFormat format)
         {
@@ -1785,8 +1788,8 @@ namespace NorvoZo.WPF.Barcode
 
             // save the image to file
             var bitmap = new RenderTargetBitmap(
-                (int)m_size.Width,
-                (int)m_size.Height,
+                (int)(m_size.Width * m_padX / 96),
+                (int)(m_size.Height * m_padY / 96),
                 m_padX, m_padY,
                 PixelFormats.Default);
             bitmap.Render(visual);
@@ -2033,7 +2036,7 @@ namespace NorvoZo.WPF.Barcode
             set
             {
                 // The back colour is painted by PaintF and rotateImage, not baked into the
-                // drawing. A repaint and a fresh print bitmap are therefore enough.
+                // drawing. A repaint and a fresh print metafile are therefore enough.
                 core.setBackColor(GetInternalBackColorFromColor(value));
 
                 if (m_bCompleteControlData)
