@@ -33,8 +33,8 @@ namespace NorvoZo.WPF.Barcode
         private bool m_bInitial;
         private bool m_bCompleteControlData;
         private double m_lLineWidth;
-        private double m_padX;
-        private double m_padY;
+        private double m_dDpiX;
+        private double m_dDpiY;
         private double m_lFontSize;
         private object m_oGraphicsImage;
         private object m_oBinaryImage;
@@ -61,8 +61,8 @@ namespace NorvoZo.WPF.Barcode
             m_bFirst = true;
             // 96 is the WPF device-independent DPI. CheckDPI replaces it with the real value once
             // a presentation source exists.
-            m_padY = 96;
-            m_padX = 96;
+            m_dDpiY = 96;
+            m_dDpiX = 96;
             m_lFontSize = 1.0;
             this.trialFontSize = 1.0;
             
@@ -178,7 +178,7 @@ namespace NorvoZo.WPF.Barcode
         [System.Reflection.Obfuscation(Exclude = true)]
         internal void UpdateImage()
         {
-            // DPI comes first, because every unit conversion below uses m_padX and m_padY.
+            // DPI comes first, because every unit conversion below uses m_dDpiX and m_dDpiY.
             CheckDPI();
             
             // Stacked codes and MaxiCode always go through the fitting calculation. For other
@@ -375,19 +375,19 @@ namespace NorvoZo.WPF.Barcode
             BoundingBoxOffset zRect = core.CalcBoundingBox(
                 UnitConverter.ToDocumentUnits(
                     m_dRotatedImageRect.GetSize(),
-                    (float)m_padX,
-                    (float)m_padY),
+                    (float)m_dDpiX,
+                    (float)m_dDpiY),
                 UnitConverter.ToDocumentUnits(
                     zeSize,
-                    (float)m_padX,
-                    (float)m_padY),
+                    (float)m_dDpiX,
+                    (float)m_dDpiY),
                 core.m_tbTextItem.AdditionalTextAlignment);
 
             GeometryGroup ggBars = new GeometryGroup();
             GeometryGroup ggBorder = new GeometryGroup();
 
-            float fTmpX = UnitConverter.ToPixels(zRect.wX, (float)m_padX);
-            float fTmpY = UnitConverter.ToPixels(zRect.wY, (float)m_padY);
+            float fTmpX = UnitConverter.ToPixels(zRect.wX, (float)m_dDpiX);
+            float fTmpY = UnitConverter.ToPixels(zRect.wY, (float)m_dDpiY);
 
             // This transparent rectangle over the whole area makes the drawing's bounds, and so
             // m_imgSource.Width and Height, span the quiet zones and not only the bars.
@@ -683,16 +683,16 @@ namespace NorvoZo.WPF.Barcode
             BoundingBoxOffset zRect = core.CalcBoundingBox(
                 UnitConverter.ToDocumentUnits(
                     m_dRotatedImageRect.GetSize(),
-                    (float)m_padX,
-                    (float)m_padY),
+                    (float)m_dDpiX,
+                    (float)m_dDpiY),
                 UnitConverter.ToDocumentUnits(
                     zeSize,
-                    (float)m_padX,
-                    (float)m_padY),
+                    (float)m_dDpiX,
+                    (float)m_dDpiY),
                 core.m_tbTextItem.AdditionalTextAlignment);
 
-            float fTmpX = UnitConverter.ToPixels(zRect.wX, (float)m_padX);
-            float fTmpY = UnitConverter.ToPixels(zRect.wY, (float)m_padY);
+            float fTmpX = UnitConverter.ToPixels(zRect.wX, (float)m_dDpiX);
+            float fTmpY = UnitConverter.ToPixels(zRect.wY, (float)m_dDpiY);
 
             m_rBorderRect = new Rect(fTmpX, fTmpY, zeSize.Width, zeSize.Height);
 
@@ -714,8 +714,8 @@ namespace NorvoZo.WPF.Barcode
                 // Same font-size rule as on screen, converted from pixels to points with 72 / DPI.
                 // Example: a line width of 2 at 96 DPI gives 16.6 px, which is 12.45 pt.
                 float fFontSize = core.m_bsSettings.m_ctType == BarcodeType.EAN128 ?
-                    (float)(m_lLineWidth * 1.5 * 8.3f * 72 / m_padX) :
-                    (float)(m_lLineWidth * 8.3f * 72 / m_padX);
+                    (float)(m_lLineWidth * 1.5 * 8.3f * 72 / m_dDpiX) :
+                    (float)(m_lLineWidth * 8.3f * 72 / m_dDpiX);
 
                 object oFont = graphicEngine.CreateFont(fFontSize);
                 object oTextSize = graphicEngine.MeasureText(bgr_Tmp, core.m_tbTextItem.DisplayText, oFont);
@@ -866,7 +866,7 @@ namespace NorvoZo.WPF.Barcode
 
                     // Uses the m_lFontSize left by the last createDrawingImage, converted to
                     // points, so UpdateImage must have run for the current settings.
-                    object oFont = graphicEngine.CreateFont((float)(m_lFontSize * 72 / m_padX));
+                    object oFont = graphicEngine.CreateFont((float)(m_lFontSize * 72 / m_dDpiX));
                     
                     foreach (BarcodeTextInfo tif in core.m_rcCheckSum.m_arlStrings)
                     {
@@ -1235,10 +1235,10 @@ namespace NorvoZo.WPF.Barcode
         {
             float ucuQZFactor = UnitConverter.ToDocumentUnits(
                 (float)(core.m_bsSettings.m_qzQuietZone.ucBarsLeft + core.m_bsSettings.m_qzQuietZone.ucBarsRight),
-                (float)m_padX);
+                (float)m_dDpiX);
 
-            return UnitConverter.ToDocumentUnits((float)m_dRotatedImageRect.GetSize().Width, (float)m_padX) /
-                (UnitConverter.ToDocumentUnits(core.m_tbTextItem.CodeWidth, (float)m_padX) + ucuQZFactor);
+            return UnitConverter.ToDocumentUnits((float)m_dRotatedImageRect.GetSize().Width, (float)m_dDpiX) /
+                (UnitConverter.ToDocumentUnits(core.m_tbTextItem.CodeWidth, (float)m_dDpiX) + ucuQZFactor);
         }
 
         /// <summary>
@@ -1250,23 +1250,23 @@ namespace NorvoZo.WPF.Barcode
         {
             float fQZWidth = UnitConverter.ToDocumentUnits(
                 (float)(core.m_bsSettings.m_qzQuietZone.ucBarsLeft + core.m_bsSettings.m_qzQuietZone.ucBarsRight),
-                (float)m_padX);
+                (float)m_dDpiX);
 
             float fQZHeight = UnitConverter.ToDocumentUnits(
                 (float)(core.m_bsSettings.m_qzQuietZone.ucBarsTop + core.m_bsSettings.m_qzQuietZone.ucBarsBottom),
-                (float)m_padY);
+                (float)m_dDpiY);
 
             if ((core.m_bsSettings.m_ctType == BarcodeType.PDF417) ||
                 (core.m_bsSettings.m_ctType == BarcodeType.MicroPDF417) ||
                 (core.m_bsSettings.m_ctType == BarcodeType.MaxiCode))
-                return UnitConverter.ToDocumentUnits((float)m_dRotatedImageRect.Width, (float)m_padX) /
-                    (UnitConverter.ToDocumentUnits(core.m_tbTextItem.CodeWidth, (float)m_padX) + fQZWidth);
+                return UnitConverter.ToDocumentUnits((float)m_dRotatedImageRect.Width, (float)m_dDpiX) /
+                    (UnitConverter.ToDocumentUnits(core.m_tbTextItem.CodeWidth, (float)m_dDpiX) + fQZWidth);
 
-            float fLineWidthX = UnitConverter.ToDocumentUnits((float)m_dRotatedImageRect.Width, (float)m_padX) /
-                (UnitConverter.ToDocumentUnits(core.m_tbTextItem.CodeWidth, (float)m_padX) + fQZWidth);
+            float fLineWidthX = UnitConverter.ToDocumentUnits((float)m_dRotatedImageRect.Width, (float)m_dDpiX) /
+                (UnitConverter.ToDocumentUnits(core.m_tbTextItem.CodeWidth, (float)m_dDpiX) + fQZWidth);
 
-            float fLineWidthY = UnitConverter.ToDocumentUnits((float)m_dRotatedImageRect.Height, (float)m_padY) /
-                (UnitConverter.ToDocumentUnits(core.m_tbTextItem.CodeWidth, (float)m_padY) + fQZHeight);
+            float fLineWidthY = UnitConverter.ToDocumentUnits((float)m_dRotatedImageRect.Height, (float)m_dDpiY) /
+                (UnitConverter.ToDocumentUnits(core.m_tbTextItem.CodeWidth, (float)m_dDpiY) + fQZHeight);
 
             return Math.Min(fLineWidthX, fLineWidthY);
         }
@@ -1280,8 +1280,8 @@ namespace NorvoZo.WPF.Barcode
             PresentationSource ps = PresentationSource.FromVisual(this);
             if (ps != null)
             {
-                m_padX = 96 * ps.CompositionTarget.TransformToDevice.M11;
-                m_padY = 96 * ps.CompositionTarget.TransformToDevice.M22;
+                m_dDpiX = 96 * ps.CompositionTarget.TransformToDevice.M11;
+                m_dDpiY = 96 * ps.CompositionTarget.TransformToDevice.M22;
             }
         }
 
@@ -1788,9 +1788,9 @@ namespace NorvoZo.WPF.Barcode
 
             // save the image to file
             var bitmap = new RenderTargetBitmap(
-                (int)(m_size.Width * m_padX / 96),
-                (int)(m_size.Height * m_padY / 96),
-                m_padX, m_padY,
+                (int)(m_size.Width * m_dDpiX / 96),
+                (int)(m_size.Height * m_dDpiY / 96),
+                m_dDpiX, m_dDpiY,
                 PixelFormats.Default);
             bitmap.Render(visual);
 
