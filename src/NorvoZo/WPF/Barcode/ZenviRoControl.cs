@@ -30,7 +30,7 @@ namespace NorvoZo.WPF.Barcode
         private GraphicsBridge graphicEngine;
         private int m_iAngle;
         private bool m_bFirst;
-        private bool m_bInitial;
+        private bool m_bUpdatingProperties;
         private bool m_bCompleteControlData;
         private double m_lLineWidth;
         private double m_dDpiX;
@@ -1902,26 +1902,26 @@ namespace NorvoZo.WPF.Barcode
             // Before setup only the type is stored, and UpdateControlData applies it later.
             if (barcodeControl.m_bCompleteControlData)
             {
-                bool bTmp1 = barcodeControl.core.m_tbTextItem.HasCheckValue;
-                bool bTmp2 = barcodeControl.core.m_tbTextItem.ShowCheckValue;
+                bool bHadCheckValue = barcodeControl.core.m_tbTextItem.HasCheckValue;
+                bool bShowedCheckValue = barcodeControl.core.m_tbTextItem.ShowCheckValue;
 
                 barcodeControl.core.setBarcodeType((BarcodeType)args.NewValue);
 
                 barcodeControl.UpdateImage();
 
-                // m_bInitial makes the Text and UpperTextLength callbacks return early while the
-                // core's adjusted values are written back. This keeps those callbacks from calling
-                // setBarcodeType a second time.
-                barcodeControl.m_bInitial = true;
+                // m_bUpdatingProperties makes the Text and UpperTextLength callbacks return early
+                // while the core's adjusted values are written back. This keeps those callbacks from
+                // calling setBarcodeType a second time.
+                barcodeControl.m_bUpdatingProperties = true;
                 barcodeControl.Text = barcodeControl.core.m_tbTextItem.Text;
                 barcodeControl.UpperTextLength = barcodeControl.core.m_tbTextItem.UpperTextLength;
 
-                barcodeControl.m_bInitial = false;
+                barcodeControl.m_bUpdatingProperties = false;
 
-                if(bTmp1 != barcodeControl.core.m_tbTextItem.HasCheckValue)
+                if(bHadCheckValue != barcodeControl.core.m_tbTextItem.HasCheckValue)
                     barcodeControl.m_btbSettings.notifyClasses("HasCheckValue");
 
-                if (bTmp2 != barcodeControl.core.m_tbTextItem.ShowCheckValue)
+                if (bShowedCheckValue != barcodeControl.core.m_tbTextItem.ShowCheckValue)
                     barcodeControl.m_btbSettings.notifyClasses("ShowCheckValue");				
             }
             else
@@ -1934,7 +1934,7 @@ namespace NorvoZo.WPF.Barcode
         {
             ZenviRoControl barcodeControl = sender as ZenviRoControl;
             // Skipped while OnBarcodeTypeChanged writes back the core text.
-            if (barcodeControl.m_bInitial)
+            if (barcodeControl.m_bUpdatingProperties)
                 return;
             barcodeControl.core.m_tbTextItem.Text = (string)args.NewValue;
 
@@ -1951,7 +1951,7 @@ namespace NorvoZo.WPF.Barcode
             DependencyObject sender, DependencyPropertyChangedEventArgs args)
         {
             ZenviRoControl barcodeControl = sender as ZenviRoControl;
-            if (barcodeControl.m_bInitial)
+            if (barcodeControl.m_bUpdatingProperties)
                 return;
             barcodeControl.core.m_tbTextItem.UpperTextLength = (int)args.NewValue;
             if (barcodeControl.m_bCompleteControlData)
