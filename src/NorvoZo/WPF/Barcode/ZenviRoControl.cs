@@ -142,15 +142,10 @@ namespace NorvoZo.WPF.Barcode
             m_bCompleteControlData = false;
             core.m_tbTextItem.AdditionalTextAlignment = p_bdData.m_aAdditionalTextAlignment;
 
-            int iTmpA;
-
             m_iAngle = p_bdData.m_iAngle;
-            string sTmpA;
-            core.m_tbTextItem.Text = sTmpA = p_bdData.m_tbTextItem_sText;
-            Text = sTmpA;
+            Text = core.m_tbTextItem.Text = p_bdData.m_tbTextItem_sText;
 
-            core.m_tbTextItem.UpperTextLength = iTmpA = p_bdData.m_tbTextItem_iUpperTextLength;
-            UpperTextLength = iTmpA;
+            UpperTextLength = core.m_tbTextItem.UpperTextLength = p_bdData.m_tbTextItem_iUpperTextLength;
             
             // With the flag cleared, OnBarcodeTypeChanged only copies the type into the core.
             BarcodeType = (core.m_ctBarcodeType = p_bdData.m_ctBarcodeType);
