@@ -29,7 +29,7 @@ namespace NorvoZo.WPF.Barcode
         private SolidColorBrush m_brForeground;
         private GraphicsBridge graphicEngine;
         private int m_iAngle;
-        private bool m_bFirst;
+        private bool m_bRotatedImageStale;
         private bool m_bUpdatingProperties;
         private bool m_bCompleteControlData;
         private double m_lLineWidth;
@@ -37,7 +37,7 @@ namespace NorvoZo.WPF.Barcode
         private double m_dDpiY;
         private double m_lFontSize;
         private object m_oGraphicsImage;
-        private object m_oBinaryImage;
+        private object m_oRotatedImage;
         private Size m_size;
         private Rect m_rBorderRect;
         private DoubleRect m_dRotatedImageRect;
@@ -58,7 +58,7 @@ namespace NorvoZo.WPF.Barcode
         /// </summary>
         public ZenviRoControl()
         {
-            m_bFirst = true;
+            m_bRotatedImageStale = true;
             // 96 is the WPF device-independent DPI. CheckDPI replaces it with the real value once
             // a presentation source exists.
             m_dDpiY = 96;
@@ -210,7 +210,7 @@ namespace NorvoZo.WPF.Barcode
             m_imgSource = createDrawingImage(rBb);
             // Marks the cached print metafile as stale, so PrintPaint and the System.Drawing
             // SaveImage overloads rebuild it.
-            m_bFirst = true;
+            m_bRotatedImageStale = true;
             
             this.InvalidateVisual();
         }
@@ -256,7 +256,7 @@ namespace NorvoZo.WPF.Barcode
         /// Rotates the unrotated print metafile about the centre of the border rectangle at its
         /// aligned position. The result goes onto a new metafile of the control size, filled with the
         /// back colour. The graphics and matrix are released here, and the caller keeps the
-        /// returned metafile in m_oBinaryImage.
+        /// returned metafile in m_oRotatedImage.
         /// </summary>
         private object rotateImage(object p_oImage)
         {
@@ -272,12 +272,12 @@ namespace NorvoZo.WPF.Barcode
 
             graphicEngine.RotateMatrixAt(oMatrix, (float)m_iAngle, oCenter);
 
-            object bmpTmp = graphicEngine.CreateMetafile(
+            object oMetafile = graphicEngine.CreateMetafile(
                 0, 0,
                 (int)m_size.Width,
                 (int)m_size.Height);
 
-            object bgr_Tmp = graphicEngine.GetImageGraphics(bmpTmp);
+            object bgr_Tmp = graphicEngine.GetImageGraphics(oMetafile);
 
             graphicEngine.SetSmoothingMode(bgr_Tmp, 2);
             graphicEngine.SetInterpolationMode(bgr_Tmp, 2);
@@ -347,7 +347,7 @@ namespace NorvoZo.WPF.Barcode
             graphicEngine.DisposeGraphics(bgr_Tmp);
             graphicEngine.DisposeMatrix(oMatrix);
 
-            return bmpTmp;
+            return oMetafile;
         }
 
         /// <summary>
@@ -661,12 +661,12 @@ namespace NorvoZo.WPF.Barcode
                 p_dRotatedBoundingBox.Height +
                 2 * p_dRotatedBoundingBox.Y);
             
-            object bmpTmp = graphicEngine.CreateMetafile(
+            object oMetafile = graphicEngine.CreateMetafile(
                 0, 0,
                 (int)m_dRotatedImageRect.Width,
                 (int)m_dRotatedImageRect.Height);
 
-            object bgr_Tmp = graphicEngine.GetImageGraphics(bmpTmp);
+            object bgr_Tmp = graphicEngine.GetImageGraphics(oMetafile);
 
             graphicEngine.SetSmoothingMode(bgr_Tmp, 2);
 
@@ -884,7 +884,7 @@ namespace NorvoZo.WPF.Barcode
             // Only the graphics is released; the metafile belongs to the caller.
             graphicEngine.DisposeGraphics(bgr_Tmp);
             
-            return bmpTmp;
+            return oMetafile;
         }
 
         private DoublePoint calcImagePosition(double p_dblAngle)
@@ -1477,9 +1477,9 @@ namespace NorvoZo.WPF.Barcode
         
         #region public functions
         /// <summary>
-        /// Draws the cached rotated metafile, which is rebuilt only when m_bFirst is set or none
-        /// exists yet. Any exception inside is rethrown as this ArgumentException, whatever its
-        /// cause.
+        /// Draws the cached rotated metafile, which is rebuilt only when m_bRotatedImageStale is set
+        /// or none exists yet. Any exception inside is rethrown as this ArgumentException, whatever
+        /// its cause.
         /// </summary>
         public void PrintPaint(object graphics, object rect)
         {
@@ -1490,18 +1490,18 @@ namespace NorvoZo.WPF.Barcode
 
             try
             {
-                if (m_bFirst || m_oBinaryImage == null)
+                if (m_bRotatedImageStale || m_oRotatedImage == null)
                 {
                     preparePrintImage(graphics);
 
-                    m_oBinaryImage = rotateImage(m_oGraphicsImage);
+                    m_oRotatedImage = rotateImage(m_oGraphicsImage);
 
-                    m_bFirst = false;
+                    m_bRotatedImageStale = false;
                 }
 
                 graphicEngine.DrawImageRect(
                         graphics,
-                        m_oBinaryImage,
+                        m_oRotatedImage,
                         rect);
             }
             catch
@@ -1676,14 +1676,14 @@ namespace NorvoZo.WPF.Barcode
                 ))
             {
                 // The cached rotated metafile is reused when current, as in PrintPaint.
-                if (m_bFirst || m_oBinaryImage == null)
+                if (m_bRotatedImageStale || m_oRotatedImage == null)
                 {
                     using (Bt.Graphics grScreen = Bt.Graphics.FromHwndInternal(IntPtr.Zero))
                         this.preparePrintImage(grScreen);
 
-                    m_oBinaryImage = rotateImage(m_oGraphicsImage);
+                    m_oRotatedImage = rotateImage(m_oGraphicsImage);
 
-                    m_bFirst = false;						
+                    m_bRotatedImageStale = false;						
                 }
 
                 // We handle EMF files here
@@ -1701,7 +1701,7 @@ namespace NorvoZo.WPF.Barcode
                     gr.Dispose();
                     gr = Bt.Graphics.FromImage(meta);
 
-                    gr.DrawImage((Bt.Imaging.Metafile)m_oBinaryImage,
+                    gr.DrawImage((Bt.Imaging.Metafile)m_oRotatedImage,
                         new Bt.Point(0, 0));
 
                     gr.Dispose();
@@ -1714,7 +1714,7 @@ namespace NorvoZo.WPF.Barcode
                     throw new NotSupportedException();
                 }
                 else
-                    ((Bt.Imaging.Metafile)m_oBinaryImage).Save(fs, format);
+                    ((Bt.Imaging.Metafile)m_oRotatedImage).Save(fs, format);
             
                 fs.Close();
             }
@@ -1725,14 +1725,14 @@ namespace NorvoZo.WPF.Barcode
             if (!m_bCompleteControlData)
                 UpdateControlData();
 
-            if (m_bFirst || m_oBinaryImage == null)
+            if (m_bRotatedImageStale || m_oRotatedImage == null)
             {			
                 using (Bt.Graphics grScreen = Bt.Graphics.FromHwndInternal(IntPtr.Zero))
                     this.preparePrintImage(grScreen);
 
-                m_oBinaryImage = rotateImage(m_oGraphicsImage);
+                m_oRotatedImage = rotateImage(m_oGraphicsImage);
 
-                m_bFirst = false;						
+                m_bRotatedImageStale = false;						
             }
 
             // We handle EMF files here and will return the filestream directly after saving
@@ -1747,7 +1747,7 @@ namespace NorvoZo.WPF.Barcode
                 gr.Dispose();
                 gr = Bt.Graphics.FromImage(meta);
 
-                gr.DrawImage((Bt.Imaging.Metafile)m_oBinaryImage,
+                gr.DrawImage((Bt.Imaging.Metafile)m_oRotatedImage,
                     new Bt.Point(0, 0));
 
                 gr.Dispose();
@@ -1759,7 +1759,7 @@ namespace NorvoZo.WPF.Barcode
             else if (format.Guid == System.Drawing.Imaging.ImageFormat.Wmf.Guid)
                 throw new NotSupportedException();
             else
-                ((Bt.Imaging.Metafile)m_oBinaryImage).Save(imageStream, format);
+                ((Bt.Imaging.Metafile)m_oRotatedImage).Save(imageStream, format);
         
         }
 
@@ -2036,7 +2036,7 @@ namespace NorvoZo.WPF.Barcode
 
                 if (m_bCompleteControlData)
                 {
-                    m_bFirst = true;
+                    m_bRotatedImageStale = true;
                     this.InvalidateVisual();
                 }
             }
