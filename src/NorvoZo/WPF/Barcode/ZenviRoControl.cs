@@ -581,7 +581,7 @@ namespace NorvoZo.WPF.Barcode
                 // EAN13: bars shorter than the tallest are cut by nine line widths to leave room
                 // for the digits, and full-height bars keep their length. Example: a line width of
                 // 2 cuts 18 pixels.
-                double dDummyX = m_lLineWidth * 9;
+                double dTextSpace = m_lLineWidth * 9;
 
                 double dHeightCode = m_dRotatedImageRect.Height / core.m_rcCheckSum.ucMaxBarsHeight;
                 double dLastY = 0;
@@ -596,7 +596,7 @@ namespace NorvoZo.WPF.Barcode
                     // dLastY ends up as the bottom of the shortened bars and is the y of every
                     // digit string. It stays 0 when no bar is short.
                     if (item.wHeight != core.m_rcCheckSum.ucMaxBarsHeight)
-                        dLastY = dYPos = core.m_rcCheckSum.ucMaxBarsHeight * dHeightCode - dDummyX;
+                        dLastY = dYPos = core.m_rcCheckSum.ucMaxBarsHeight * dHeightCode - dTextSpace;
                     else
                         dYPos = core.m_rcCheckSum.ucMaxBarsHeight * dHeightCode;
 
@@ -825,7 +825,7 @@ namespace NorvoZo.WPF.Barcode
                     p_dRotatedBoundingBox.Width,
                     p_dRotatedBoundingBox.Height);
 
-                double dDummyX = m_lLineWidth * 9;
+                double dTextSpace = m_lLineWidth * 9;
 
                 double dHeightCode = m_dRotatedImageRect.Height / core.m_rcCheckSum.ucMaxBarsHeight;
                 double dLastY = 0;
@@ -834,7 +834,7 @@ namespace NorvoZo.WPF.Barcode
                 foreach (BarInfo item in core.m_rcCheckSum.m_arlCodeBarsWidth)
                 {
                     if (item.wHeight != core.m_rcCheckSum.ucMaxBarsHeight)
-                        dLastY = dYPos = core.m_rcCheckSum.ucMaxBarsHeight * dHeightCode - dDummyX;
+                        dLastY = dYPos = core.m_rcCheckSum.ucMaxBarsHeight * dHeightCode - dTextSpace;
                     else
                         dYPos = core.m_rcCheckSum.ucMaxBarsHeight * dHeightCode;
 
@@ -1228,12 +1228,12 @@ namespace NorvoZo.WPF.Barcode
         /// </summary>
         private float calcLineWidth()
         {
-            float ucuQZFactor = UnitConverter.ToDocumentUnits(
+            float fQZWidth = UnitConverter.ToDocumentUnits(
                 (float)(core.m_bsSettings.m_qzQuietZone.ucBarsLeft + core.m_bsSettings.m_qzQuietZone.ucBarsRight),
                 (float)m_dDpiX);
 
             return UnitConverter.ToDocumentUnits((float)m_dRotatedImageRect.GetSize().Width, (float)m_dDpiX) /
-                (UnitConverter.ToDocumentUnits(core.m_tbTextItem.CodeWidth, (float)m_dDpiX) + ucuQZFactor);
+                (UnitConverter.ToDocumentUnits(core.m_tbTextItem.CodeWidth, (float)m_dDpiX) + fQZWidth);
         }
 
         /// <summary>
