@@ -92,7 +92,7 @@ namespace ReflectedDrawing
             boldProperty = fontType.GetProperty("Bold");
             pixelOffsetModeProperty = graphicsType.GetProperty("PixelOffsetMode");
             drawEllipseMethod = graphicsType.GetMethod("DrawEllipse", new Type[] { penType, rectangleFType });
-            fillPolygonMethod = graphicsType.GetMethod("FillPolynon", new Type[] { brushType, pointFType, fillModeType });
+            fillPolygonMethod = graphicsType.GetMethod("FillPolygon", new Type[] { brushType, pointFType, fillModeType });
         }
         /// <summary>
         /// Returns a boxed SizeF. Read it through GetWidth and GetHeight, because the caller has no
@@ -126,7 +126,7 @@ namespace ReflectedDrawing
         internal void DrawString(object graphics, string text, object font, object brush, object point)
         { drawStringMethod.Invoke(graphics, new object[] { text, font, brush, point }); }
         internal void SetAlignmentCenter(object format)
-        { alignmentProperty.SetValue(format, 1, new object[] { }); }
+        { alignmentProperty.SetValue(format, StringAlignment.Center, new object[] { }); }
         internal object CreateStringFormat()
         { return DrawingAssembly.CreateInstance("System.Drawing.StringFormat"); }
         /// <summary>
@@ -155,12 +155,12 @@ namespace ReflectedDrawing
             object referenceGraphics = GetHwndGraphics();
             // The device context stays held until ReleaseHdc below, also when the constructor
             // throws. No drawing through referenceGraphics may happen in between.
-            IntPtr hdc = (IntPtr)getHdcMethod.Invoke(referenceGraphics, new object[] { }); metafileFrameUnitType.GetMembers();
+            IntPtr hdc = (IntPtr)getHdcMethod.Invoke(referenceGraphics, new object[] { });
             try
             {
                 // The (Stream, IntPtr, Rectangle, MetafileFrameUnit) constructor, with the frame
                 // in pixels.
-                return metafileType.GetConstructor(new Type[] { typeof(System.IO.Stream), typeof(IntPtr), rectangleType, metafileFrameUnitType }).Invoke(new object[] { new System.IO.MemoryStream(), hdc, bounds, 2 * 1 });
+                return metafileType.GetConstructor(new Type[] { typeof(System.IO.Stream), typeof(IntPtr), rectangleType, metafileFrameUnitType }).Invoke(new object[] { new System.IO.MemoryStream(), hdc, bounds, MetafileFrameUnit.Pixel });
             }
             finally
             {
@@ -192,12 +192,12 @@ namespace ReflectedDrawing
         {
             // Each byte channel is boxed and then converted to int by Invoke. For example, opaque
             // black gives 255, 0, 0, 0.
-            colorType.GetConstructors(); object drawingColor = fromArgbMethod.Invoke(null, new object[] { color.A, color.R, color.G, color.B });
+            object drawingColor = fromArgbMethod.Invoke(null, new object[] { color.A, color.R, color.G, color.B });
             return solidBrushType.GetConstructors()[0].Invoke(new object[] { drawingColor });
         }
         internal object GetHwndGraphics()
         { return fromHwndMethod.Invoke(null, new object[] { IntPtr.Zero }); }
         internal void SetPixelOffsetMode(object graphics)
-        { pixelOffsetModeProperty.SetValue(graphics, 3, null); }
+        { pixelOffsetModeProperty.SetValue(graphics, PixelOffsetMode.None, null); }
     }
 }
