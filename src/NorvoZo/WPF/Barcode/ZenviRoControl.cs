@@ -11,7 +11,7 @@ namespace NorvoZo.WPF.Barcode
 	using System.Xml;
 	using System.Reflection;
 	using System.Globalization;
-	using Bt = System.Drawing;
+	using Gdi = System.Drawing;
 
     using NorvoZo.Barcode;
     using ReflectedDrawing;
@@ -791,7 +791,7 @@ namespace NorvoZo.WPF.Barcode
                     {
                         graphicEngine.DrawEllipse(
                                 bgr_Tmp,
-                                new Bt.Pen((Bt.SolidBrush)oBrush, (float)(m_lLineWidth * d.iWidth)),
+                                new Gdi.Pen((Gdi.SolidBrush)oBrush, (float)(m_lLineWidth * d.iWidth)),
                                 graphicEngine.CreateRectangleF(
                                     (float)(rRect.X + d.dRect.X * m_lLineWidth),
                                     (float)(rRect.Y + d.dRect.Y * dWidthCode),
@@ -802,17 +802,17 @@ namespace NorvoZo.WPF.Barcode
 
                     foreach (FimDataLineContainer fimLineDat in core.m_rcCheckSum.m_arlLinesArcsFIM)
                     {
-                        Bt.PointF[] arrPoints = new Bt.PointF[fimLineDat.arrPoints.Length];
+                        Gdi.PointF[] arrPoints = new Gdi.PointF[fimLineDat.arrPoints.Length];
 
                         for (int i = 0; i < arrPoints.Length; i++)
-                            arrPoints[i] = (Bt.PointF)graphicEngine.CreatePointF(
+                            arrPoints[i] = (Gdi.PointF)graphicEngine.CreatePointF(
                                         (float)(rRect.X + fimLineDat.arrPoints[i].X * m_lLineWidth),
                                         (float)(rRect.Y + fimLineDat.arrPoints[i].Y * dWidthCode));
 
-                        ((Bt.Graphics)bgr_Tmp).FillPolygon(
-                                (Bt.SolidBrush)oBrush,
+                        ((Gdi.Graphics)bgr_Tmp).FillPolygon(
+                                (Gdi.SolidBrush)oBrush,
                                 arrPoints,
-                                Bt.Drawing2D.FillMode.Alternate);
+                                Gdi.Drawing2D.FillMode.Alternate);
                     }
                 }
             }
@@ -1666,7 +1666,7 @@ namespace NorvoZo.WPF.Barcode
         }
 
         public void SaveImage(string imageFileName, 
-            Bt.Imaging.ImageFormat format)
+            Gdi.Imaging.ImageFormat format)
         {
             if (!m_bCompleteControlData)
                 UpdateControlData();
@@ -1678,7 +1678,7 @@ namespace NorvoZo.WPF.Barcode
                 // The cached rotated metafile is reused when current, as in PrintPaint.
                 if (m_bRotatedImageStale || m_oRotatedImage == null)
                 {
-                    using (Bt.Graphics grScreen = Bt.Graphics.FromHwndInternal(IntPtr.Zero))
+                    using (Gdi.Graphics grScreen = Gdi.Graphics.FromHwndInternal(IntPtr.Zero))
                         this.preparePrintImage(grScreen);
 
                     m_oRotatedImage = rotateImage(m_oGraphicsImage);
@@ -1692,17 +1692,17 @@ namespace NorvoZo.WPF.Barcode
                     // A metafile needs a reference device context, which the screen graphics provides.
                     // The handle is released before drawing into the metafile, and disposing the
                     // metafile's graphics ends the recording.
-                    Bt.Graphics gr = Bt.Graphics.FromHwndInternal(IntPtr.Zero);
+                    Gdi.Graphics gr = Gdi.Graphics.FromHwndInternal(IntPtr.Zero);
 
                     IntPtr context = gr.GetHdc();
-                    var meta = new Bt.Imaging.Metafile(fs, context);
+                    var meta = new Gdi.Imaging.Metafile(fs, context);
 
                     gr.ReleaseHdc();
                     gr.Dispose();
-                    gr = Bt.Graphics.FromImage(meta);
+                    gr = Gdi.Graphics.FromImage(meta);
 
-                    gr.DrawImage((Bt.Imaging.Metafile)m_oRotatedImage,
-                        new Bt.Point(0, 0));
+                    gr.DrawImage((Gdi.Imaging.Metafile)m_oRotatedImage,
+                        new Gdi.Point(0, 0));
 
                     gr.Dispose();
                     meta.Dispose();
@@ -1714,20 +1714,20 @@ namespace NorvoZo.WPF.Barcode
                     throw new NotSupportedException();
                 }
                 else
-                    ((Bt.Imaging.Metafile)m_oRotatedImage).Save(fs, format);
+                    ((Gdi.Imaging.Metafile)m_oRotatedImage).Save(fs, format);
             
                 fs.Close();
             }
         }
 
-        public void SaveImage(Stream imageStream, Bt.Imaging.ImageFormat format)
+        public void SaveImage(Stream imageStream, Gdi.Imaging.ImageFormat format)
         {
             if (!m_bCompleteControlData)
                 UpdateControlData();
 
             if (m_bRotatedImageStale || m_oRotatedImage == null)
             {			
-                using (Bt.Graphics grScreen = Bt.Graphics.FromHwndInternal(IntPtr.Zero))
+                using (Gdi.Graphics grScreen = Gdi.Graphics.FromHwndInternal(IntPtr.Zero))
                     this.preparePrintImage(grScreen);
 
                 m_oRotatedImage = rotateImage(m_oGraphicsImage);
@@ -1738,17 +1738,17 @@ namespace NorvoZo.WPF.Barcode
             // We handle EMF files here and will return the filestream directly after saving
             if (format.Guid == System.Drawing.Imaging.ImageFormat.Emf.Guid)
             {
-                Bt.Graphics gr = Bt.Graphics.FromHwndInternal(IntPtr.Zero);
+                Gdi.Graphics gr = Gdi.Graphics.FromHwndInternal(IntPtr.Zero);
 
                 IntPtr context = gr.GetHdc();
-                var meta = new Bt.Imaging.Metafile(imageStream, context);
+                var meta = new Gdi.Imaging.Metafile(imageStream, context);
 
                 gr.ReleaseHdc();
                 gr.Dispose();
-                gr = Bt.Graphics.FromImage(meta);
+                gr = Gdi.Graphics.FromImage(meta);
 
-                gr.DrawImage((Bt.Imaging.Metafile)m_oRotatedImage,
-                    new Bt.Point(0, 0));
+                gr.DrawImage((Gdi.Imaging.Metafile)m_oRotatedImage,
+                    new Gdi.Point(0, 0));
 
                 gr.Dispose();
                 meta.Dispose();
@@ -1759,7 +1759,7 @@ namespace NorvoZo.WPF.Barcode
             else if (format.Guid == System.Drawing.Imaging.ImageFormat.Wmf.Guid)
                 throw new NotSupportedException();
             else
-                ((Bt.Imaging.Metafile)m_oRotatedImage).Save(imageStream, format);
+                ((Gdi.Imaging.Metafile)m_oRotatedImage).Save(imageStream, format);
         
         }
 
