@@ -183,14 +183,14 @@ namespace NorvoZo.WPF.Barcode
             if (core.m_bsSettings.m_ctType == BarcodeType.PDF417 ||
             core.m_bsSettings.m_ctType == BarcodeType.MicroPDF417 ||
             core.m_bsSettings.m_ctType == BarcodeType.MaxiCode)
-                m_dRotatedImageRect = calcRotatedImageRectangle((float)m_iAngle);
+                m_dRotatedImageRect = calcRotatedImageRectangle(m_iAngle);
             else if (m_iAngle % 180 == 0)
                 m_dRotatedImageRect = new DoubleRect(0, 0, m_size.Width, m_size.Height);
             else if (m_iAngle % 90 == 0 &&
                 m_iAngle % 180 != 0)
                 m_dRotatedImageRect = new DoubleRect(0, 0, m_size.Height, m_size.Width);
             else
-                m_dRotatedImageRect = calcRotatedImageRectangle((float)m_iAngle);
+                m_dRotatedImageRect = calcRotatedImageRectangle(m_iAngle);
 
             // Each side is raised to at least 1 pixel, which keeps the line-width and bar-height
             // divisions and the bitmap sizes positive.
@@ -227,14 +227,14 @@ namespace NorvoZo.WPF.Barcode
             if (core.m_bsSettings.m_ctType == BarcodeType.PDF417 ||
                     core.m_bsSettings.m_ctType == BarcodeType.MicroPDF417 ||
                     core.m_bsSettings.m_ctType == BarcodeType.MaxiCode)
-                m_dRotatedImageRect = calcRotatedImageRectangle((float)m_iAngle);
+                m_dRotatedImageRect = calcRotatedImageRectangle(m_iAngle);
             else if (m_iAngle % 180 == 0)
                 m_dRotatedImageRect = new DoubleRect(0, 0, m_size.Width, m_size.Height);
             else if (m_iAngle % 90 == 0 &&
                 m_iAngle % 180 != 0)
                 m_dRotatedImageRect = new DoubleRect(0, 0, m_size.Height, m_size.Width);
             else
-                m_dRotatedImageRect = calcRotatedImageRectangle((float)m_iAngle);
+                m_dRotatedImageRect = calcRotatedImageRectangle(m_iAngle);
 
             m_dRotatedImageRect = m_dRotatedImageRect.Height < 1 || m_dRotatedImageRect.Width < 1 ?
                         new DoubleRect(
@@ -262,7 +262,7 @@ namespace NorvoZo.WPF.Barcode
         {
             object oMatrix = graphicEngine.CreateMatrix();
 
-            DoublePoint dpPosition = calcImagePosition((double)(m_iAngle % 360));
+            DoublePoint dpPosition = calcImagePosition(m_iAngle % 360);
             double dX = dpPosition.X;
             double dY = dpPosition.Y;
 
@@ -270,7 +270,7 @@ namespace NorvoZo.WPF.Barcode
                 (float)(dX + m_rBorderRect.Width / 2),
                 (float)(dY + m_rBorderRect.Height / 2));
 
-            graphicEngine.RotateMatrixAt(oMatrix, (float)m_iAngle, oCenter);
+            graphicEngine.RotateMatrixAt(oMatrix, m_iAngle, oCenter);
 
             object oMetafile = graphicEngine.CreateMetafile(
                 0, 0,
@@ -1035,7 +1035,7 @@ namespace NorvoZo.WPF.Barcode
         /// </summary>
         private DrawingContext PaintF(DrawingContext p_dcContext, ImageSource p_imgSource, double p_dStretchX, double p_dStretchY)
         {
-            DoublePoint dpPosition = calcImageSourcePosition((double)(m_iAngle % 360));
+            DoublePoint dpPosition = calcImageSourcePosition(m_iAngle % 360);
             double dX = dpPosition.X * p_dStretchX;
             double dY = dpPosition.Y * p_dStretchY;
 
@@ -1229,7 +1229,7 @@ namespace NorvoZo.WPF.Barcode
         private float calcLineWidth()
         {
             float fQZWidth = UnitConverter.ToDocumentUnits(
-                (float)(core.m_bsSettings.m_qzQuietZone.ucBarsLeft + core.m_bsSettings.m_qzQuietZone.ucBarsRight),
+                core.m_bsSettings.m_qzQuietZone.ucBarsLeft + core.m_bsSettings.m_qzQuietZone.ucBarsRight,
                 (float)m_dDpiX);
 
             return UnitConverter.ToDocumentUnits((float)m_dRotatedImageRect.GetSize().Width, (float)m_dDpiX) /
@@ -1244,11 +1244,11 @@ namespace NorvoZo.WPF.Barcode
         private float calcLineWidth2DCodes()
         {
             float fQZWidth = UnitConverter.ToDocumentUnits(
-                (float)(core.m_bsSettings.m_qzQuietZone.ucBarsLeft + core.m_bsSettings.m_qzQuietZone.ucBarsRight),
+                core.m_bsSettings.m_qzQuietZone.ucBarsLeft + core.m_bsSettings.m_qzQuietZone.ucBarsRight,
                 (float)m_dDpiX);
 
             float fQZHeight = UnitConverter.ToDocumentUnits(
-                (float)(core.m_bsSettings.m_qzQuietZone.ucBarsTop + core.m_bsSettings.m_qzQuietZone.ucBarsBottom),
+                core.m_bsSettings.m_qzQuietZone.ucBarsTop + core.m_bsSettings.m_qzQuietZone.ucBarsBottom,
                 (float)m_dDpiY);
 
             if ((core.m_bsSettings.m_ctType == BarcodeType.PDF417) ||
