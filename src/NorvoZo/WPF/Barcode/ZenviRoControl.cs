@@ -367,7 +367,7 @@ namespace NorvoZo.WPF.Barcode
                 p_dRotatedBoundingBox.Height +
                 2 * p_dRotatedBoundingBox.Y);
 
-            BoundingBoxOffset zRect = core.CalcBoundingBox(
+            BoundingBoxOffset bbOffset = core.CalcBoundingBox(
                 UnitConverter.ToDocumentUnits(
                     m_dRotatedImageRect.GetSize(),
                     (float)m_dDpiX,
@@ -381,8 +381,8 @@ namespace NorvoZo.WPF.Barcode
             GeometryGroup ggBars = new GeometryGroup();
             GeometryGroup ggBorder = new GeometryGroup();
 
-            float fTmpX = UnitConverter.ToPixels(zRect.wX, (float)m_dDpiX);
-            float fTmpY = UnitConverter.ToPixels(zRect.wY, (float)m_dDpiY);
+            float fTmpX = UnitConverter.ToPixels(bbOffset.wX, (float)m_dDpiX);
+            float fTmpY = UnitConverter.ToPixels(bbOffset.wY, (float)m_dDpiY);
 
             // This transparent rectangle over the whole area makes the drawing's bounds, and so
             // m_imgSource.Width and Height, span the quiet zones and not only the bars.
@@ -675,7 +675,7 @@ namespace NorvoZo.WPF.Barcode
                     bgr_Tmp, 
                     4);
 
-            BoundingBoxOffset zRect = core.CalcBoundingBox(
+            BoundingBoxOffset bbOffset = core.CalcBoundingBox(
                 UnitConverter.ToDocumentUnits(
                     m_dRotatedImageRect.GetSize(),
                     (float)m_dDpiX,
@@ -686,8 +686,8 @@ namespace NorvoZo.WPF.Barcode
                     (float)m_dDpiY),
                 core.m_tbTextItem.AdditionalTextAlignment);
 
-            float fTmpX = UnitConverter.ToPixels(zRect.wX, (float)m_dDpiX);
-            float fTmpY = UnitConverter.ToPixels(zRect.wY, (float)m_dDpiY);
+            float fTmpX = UnitConverter.ToPixels(bbOffset.wX, (float)m_dDpiX);
+            float fTmpY = UnitConverter.ToPixels(bbOffset.wY, (float)m_dDpiY);
 
             m_rBorderRect = new Rect(fTmpX, fTmpY, zeSize.Width, zeSize.Height);
 
