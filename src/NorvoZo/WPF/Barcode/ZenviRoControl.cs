@@ -1117,11 +1117,7 @@ namespace NorvoZo.WPF.Barcode
                                 core.m_bsSettings.m_ctType == BarcodeType.MaxiCode ? (core.m_rcCheckSum.ucMaxBarsHeight * m_lLineWidth) : 
                                     core.m_bsSettings.m_bIs2DBarcode ? dMaxBarWidth : m_dRotatedImageRect.Height;
 
-            double dX = dTmpLeft;
-            double dY = dTmpTop;
-            DoubleRect rRect = new DoubleRect(dX, dY, dMaxBarWidth, dNewHeight);
-
-            return rRect;
+            return new DoubleRect(dTmpLeft, dTmpTop, dMaxBarWidth, dNewHeight);
         }
 
         private DoubleRect calcRotatedImageRectangle(float p_fAngle)
